@@ -301,7 +301,7 @@ namespace Callaro.Prototype
             }
             // Only the first order targeting this structure is shown. Progress 30 of duration 120
             // reads 25%.
-            var work = s.Construction.Orders.FirstOrDefault(o => o.TargetId==record.Id);
+            var work = s.Construction.Orders.FirstOrDefault(o => o.Target?.Id==record.Id);
             if (work != null) text += "\n" + GameText.T("Work: {0} {1:0}%", PrototypeHud.NameFor(work.Kind), work.Progress/work.Duration*100);
             return text;
         }

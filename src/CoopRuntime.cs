@@ -313,13 +313,13 @@ namespace Callaro.Prototype
             {
                 // Island commands apply only while the ship has landed and the sender stands
                 // within 7 units of the construction point.
-                if (expedition.Phase != ExpeditionSystem.ShipPhase.Landed || Vector3.Distance(peer.position, construction.IcrPosition) > 7f) return;
+                if (expedition.Phase != ExpeditionPhase.Docked || Vector3.Distance(peer.position, construction.IcrPosition) > 7f) return;
                 if (command.kind == "queue" && Enum.IsDefined(typeof(BlueprintKind), command.number)) construction.Queue(command.cell, (BlueprintKind)command.number);
                 else if (command.kind == "paint" && Enum.IsDefined(typeof(BlueprintKind), command.number)) construction.QueueRectangle(command.cell, command.end, (BlueprintKind)command.number);
                 else if (command.kind == "dismantle") construction.QueueNetworkDismantle(command.cell);
                 else if (command.kind == "cancel" && command.number >= 0 && command.number < construction.Orders.Count) construction.Cancel(construction.Orders[command.number]);
                 else if (command.kind == "upgrade" && Enum.IsDefined(typeof(RobotSlot), command.number)) expedition.UpgradeRobot(command.flag, (RobotSlot)command.number);
-                else if (command.kind == "launch" && command.number >= 0 && command.number < 4) expedition.BeginMission(command.flag ? MissionKind.Searoad : MissionKind.Signal, command.number, Environment.TickCount);
+                else if (command.kind == "launch" && command.number >= 0 && command.number < 4) expedition.BeginMission(command.flag ? MissionKind.Campaign : MissionKind.Procgen, command.number, Environment.TickCount);
                 else if (command.kind == "charcoal") session.Survival.Model.MakeCharcoal();
                 else if (command.kind == "service") session.Survival.Model.ServiceBalloons();
                 else if (command.kind == "automation") construction.AutomationEnabled = !construction.AutomationEnabled;
@@ -484,12 +484,12 @@ namespace Callaro.Prototype
                 PrototypeUi.Label(networkPanel.transform, "Join code", new Vector2(24, -135), new Vector2(170, 30), 17, true);
                 codeInput = Field(networkPanel.transform, "", new Vector2(202, -129), new Vector2(390, 40));
                 codeInput.characterLimit = 12;
-                PrototypeUi.Button(networkPanel.transform, "Host game", new Vector2(24, -191), new Vector2(275, 42), async () => { SetNickname(nickInput.text); await StartOnline(true); if (Connected) CloseNetwork(); }, enabled: true);
-                PrototypeUi.Button(networkPanel.transform, "Join game", new Vector2(317, -191), new Vector2(275, 42), async () => { SetNickname(nickInput.text); await StartOnline(false, codeInput.text); if (Connected) CloseNetwork(); }, enabled: true);
+                PrototypeUi.Button(networkPanel.transform, "Host game", new Vector2(24, -191), new Vector2(275, 42), async () => { SetNickname(nickInput.text); await StartOnline(true); if (Connected) CloseNetwork(); }, localized: true);
+                PrototypeUi.Button(networkPanel.transform, "Join game", new Vector2(317, -191), new Vector2(275, 42), async () => { SetNickname(nickInput.text); await StartOnline(false, codeInput.text); if (Connected) CloseNetwork(); }, localized: true);
                 networkStatus = PrototypeUi.Label(networkPanel.transform, "", new Vector2(24, -252), new Vector2(570, 115), 16);
                 networkStatus.richText = false;
-                PrototypeUi.Button(networkPanel.transform, "Leave co-op", new Vector2(24, -390), new Vector2(275, 42), () => { CloseNetwork(); Leave(); }, enabled: true);
-                PrototypeUi.Button(networkPanel.transform, "Back", new Vector2(317, -390), new Vector2(275, 42), CloseNetwork, enabled: true);
+                PrototypeUi.Button(networkPanel.transform, "Leave co-op", new Vector2(24, -390), new Vector2(275, 42), () => { CloseNetwork(); Leave(); }, localized: true);
+                PrototypeUi.Button(networkPanel.transform, "Back", new Vector2(317, -390), new Vector2(275, 42), CloseNetwork, localized: true);
             }
             networkUi.gameObject.SetActive(true);
             networkPanel.SetActive(true);

@@ -199,12 +199,12 @@ namespace Callaro.Prototype
                 session.Expedition.RequestReturn();
                 Flight();
             }
-            while (session.Expedition.Phase != ExpeditionPhase.AtShip && Time.realtimeSinceStartup < deadline) yield return null;
+            while (session.Expedition.Phase != ExpeditionPhase.Docked && Time.realtimeSinceStartup < deadline) yield return null;
             try
             {
                 // Cargo at zero after arrival shows that the shared load was unloaded and not
                 // kept.
-                Require(session.Expedition.Phase == ExpeditionPhase.AtShip && !session.Expedition.Remote && session.Expedition.CargoUsed == 0f, "Whole team returns and unloads once");
+                Require(session.Expedition.Phase == ExpeditionPhase.Docked && !session.Expedition.Remote && session.Expedition.CargoUsed == 0f, "Whole team returns and unloads once");
                 File.WriteAllText(Path.Combine(directory, id + ".mission-pass"), "pass");
             }
             catch (Exception exception) { Finish(false, exception.ToString()); yield break; }
@@ -234,7 +234,7 @@ namespace Callaro.Prototype
             Require(Mathf.Abs(energy - expedition.Battery - .9f) < .01f, "Mining consumes additional battery");
             // Each drain is measured separately from a fresh battery reading, after mining has
             // stopped so it adds no extra cost.
-            expedition.StopMining(); energy = expedition.Battery; expedition.DrainActivity(1); float walk = energy - expedition.Battery; energy = expedition.Battery; expedition.DrainActivity(1, true);
+            expedition.StopMining(); energy = expedition.Battery; expedition.DrainActivity(1, false); float walk = energy - expedition.Battery; energy = expedition.Battery; expedition.DrainActivity(1, true);
             Require(energy - expedition.Battery > walk * 4, "Sprint drains battery faster than walking");
             expedition.Automaton.Teleport(expedition.Destination + Vector3.right * 20f);
             Require(!expedition.RequestReturn() && expedition.Remote, "Manual return blocked away from ship");

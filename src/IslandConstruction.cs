@@ -318,7 +318,7 @@ namespace Callaro.Prototype
                 if (order.Reserved.Contains(session.Island.CellAt(session.Player.transform.position)))
                     failure = "Move the player away from the selected footprint first.";
                 else if (order.Target != null && !order.Target.Concept && order.Kind == BlueprintKind.Dock &&
-                         session.Expedition != null && (session.Expedition.Phase != ExpeditionPhase.Idle || session.Expedition.CargoUsed > 0f))
+                         session.Expedition != null && (session.Expedition.Phase != ExpeditionPhase.Docked || session.Expedition.CargoUsed > 0f))
                     failure = "Return the ship and unload its cargo first.";
                 else if (session.Economy.Capacity - (order.Target != null && order.Target.Modular && order.Kind == BlueprintKind.Storage ? 37.5f : 0f)
                          - session.Economy.Used < order.Salvage) failure = "Make storage room for reclaimed metal first.";
@@ -358,7 +358,7 @@ namespace Callaro.Prototype
             // so every cell gets its own tile, surface or layer.
             if (!order.Dismantle && order.Reserved.Count > 1 && order.Kind <= BlueprintKind.Terrain)
             {
-                foreach (var cell in order.Reserved) Complete(new WorkOrder(cell, order.Kind, order.Priority));
+                foreach (var reserved in order.Reserved) Complete(new WorkOrder(reserved, order.Kind, order.Priority));
                 return;
             }
             LayoutRevision++;
@@ -526,7 +526,7 @@ namespace Callaro.Prototype
             if (order.Target == null && conceptCells.Contains(order.Cell))
                 return Fail("This frame supports a structure.", out reason);
             if (order.Kind == BlueprintKind.Dock && !order.Target.Concept && session.Expedition != null &&
-                (session.Expedition.Phase != ExpeditionPhase.Idle || session.Expedition.CargoUsed > 0f))
+                (session.Expedition.Phase != ExpeditionPhase.Docked || session.Expedition.CargoUsed > 0f))
                 return Fail("Return the ship and unload its cargo first.", out reason);
             // Frame dismantles already queued are projected together with this one. Several orders
             // that are each fine on their own could still cut the island apart when taken

@@ -88,7 +88,7 @@ namespace Callaro.Prototype
         {
             // Opening is refused while the session is not ready, another frontend is open,
             // controls are already off, or the expedition is away from home.
-            if (!session.IsReady || session.Frontend.IsOpen || !session.Player.ControlsEnabled || session.Expedition.Phase != ExpeditionPhase.Home) return false;
+            if (!session.IsReady || session.Frontend.IsOpen || !session.Player.ControlsEnabled || session.Expedition.Phase != ExpeditionPhase.Docked) return false;
             canvas.gameObject.SetActive(true); session.Player.ControlsEnabled = false; session.Player.MenuOpen = true;
             Cursor.lockState = CursorLockMode.None; Cursor.visible = true; Refresh(); return true;
         }

@@ -149,7 +149,7 @@ namespace Callaro.Prototype
                 speaking = Process.Start(startInfo);
                 return speaking != null;
             }
-            catch (Exception error) { Debug.LogWarning("Windows speech unavailable: " + error.Message); return false; }
+            catch (Exception error) { UnityEngine.Debug.LogWarning("Windows speech unavailable: " + error.Message); return false; }
         }
 
         private void OnDestroy()

@@ -1,0 +1,9 @@
+using UnityEngine;
+
+namespace Callaro.Prototype
+{
+    public sealed class PlayerInteraction : MonoBehaviour
+    {
+        public void Initialize(PrototypeSession owner) { }
+    }
+}
