@@ -80,6 +80,8 @@ namespace UnityEngine
         public static void Tap(KeyCode key) { Keys.Add(key); TapKeys.Add(key); }
         public static void SetMouseButton(int button, bool pressed) => Buttons[button] = pressed;
         public static void Click(int button = 0) { Buttons[button] = true; TapButtons[button] = true; }
+        /// <summary>Puts the mouse on the middle of a UI element's screen rectangle.</summary>
+        public static void PointAt(RectTransform target) => MousePosition = target.ScreenRect().center;
         /// <summary>Sets an axis ("Horizontal", "Vertical", "Mouse X", "Mouse Y"); null gives it back to the keys.</summary>
         public static void SetAxis(string axis, float? value) { if (value.HasValue) Axes[axis] = value.Value; else Axes.Remove(axis); }
         internal static void Clear()

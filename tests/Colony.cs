@@ -1,0 +1,86 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using Callaro.Prototype;
+using UnityEngine;
+using UnityEngine.UI;
+using Xunit;
+
+// The stand-in's world, input and time are static, so the tests run one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace Callaro.Tests
+{
+    /// <summary>Starts the colony scene in-process, as the example does, and drives its frames.</summary>
+    public static class Colony
+    {
+        /// <summary>An empty world with its own home, temp and save folders.</summary>
+        public static string Fresh()
+        {
+            EngineLoop.Reset();
+            string folder = Path.Combine(Path.GetTempPath(), "callaro-tests", Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(folder);
+            Environment.SetEnvironmentVariable("HOME", folder);
+            GameSave.DirectoryOverride = Path.Combine(folder, "saves");
+            return folder;
+        }
+
+        /// <summary>Opens the colony scene and steps until the main menu is built.</summary>
+        public static PrototypeSession Open(bool fresh = true)
+        {
+            if (fresh) Fresh();
+            var session = new GameObject("The Callaro - Colony").AddComponent<PrototypeSession>();
+            session.SetUnifiedScene();
+            Until(() => session.Frontend != null);
+            Step(2);
+            return session;
+        }
+
+        /// <summary>A new colony, started from the main menu's Start Game button.</summary>
+        public static PrototypeSession Start()
+        {
+            var session = Open();
+            Click(FindButton("Start Game"));
+            Until(() => session.IsReady);
+            Step();
+            return session;
+        }
+
+        public static void Step(int frames = 1) { for (int i = 0; i < frames; i++) EngineLoop.Step(); }
+
+        public static void Until(Func<bool> condition, int frames = 600)
+        {
+            for (int i = 0; i < frames && !condition(); i++) EngineLoop.Step();
+            Assert.True(condition(), "the condition was not met within " + frames + " frames");
+        }
+
+        /// <summary>The active button whose object carries this name (PrototypeUi names buttons by key).</summary>
+        public static Button FindButton(string name) =>
+            UnityEngine.SceneManagement.SceneManager.GetActiveScene().GetRootGameObjects()
+                .SelectMany(r => r.GetComponentsInChildren<Button>()).First(b => b.name == name);
+
+        /// <summary>Moves the mouse onto the button and clicks it through the EventSystem.</summary>
+        public static void Click(Button button)
+        {
+            InputDriver.PointAt((RectTransform)button.transform);
+            InputDriver.Click();
+            Step(2);
+        }
+
+        public static void Press(KeyCode key) { InputDriver.Tap(key); Step(2); }
+
+        /// <summary>Runs the built game as its own process with the given switches.</summary>
+        public static int Run(int timeoutSeconds, params string[] switches)
+        {
+            var start = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true };
+            start.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "Callaro.dll"));
+            foreach (var s in switches) start.ArgumentList.Add(s);
+            using var process = Process.Start(start);
+            process.OutputDataReceived += (_, _) => { }; process.ErrorDataReceived += (_, _) => { };
+            process.BeginOutputReadLine(); process.BeginErrorReadLine();
+            if (!process.WaitForExit(timeoutSeconds * 1000)) { process.Kill(true); return -1; }
+            return process.ExitCode;
+        }
+    }
+}
