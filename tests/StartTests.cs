@@ -1,7 +1,9 @@
 using System.IO;
 using System.Linq;
 using Callaro.Prototype;
+using TMPro;
 using UnityEngine;
+using UnityEngine.UI;
 using Xunit;
 
 namespace Callaro.Tests
@@ -9,9 +11,16 @@ namespace Callaro.Tests
     public class StartTests
     {
         [Fact]
-        public void StartGameBuildsTheSixStarterBuildings()
+        public void MainMenuStartGameBuildsTheSixStarterBuildings()
         {
-            var session = Colony.Start();
+            var session = Colony.Open();
+            var menu = session.Frontend.GetComponentsInChildren<Canvas>().Single(c => c.name == "Front End");
+            var buttons = menu.GetComponentsInChildren<Button>().Select(b => b.name).ToArray();
+            foreach (var name in new[] { "Start Game", "Co-op", "Settings", "Reset progress", "Quit" }) Assert.Contains(name, buttons);
+            Assert.Contains("THE CALLARO", menu.GetComponentsInChildren<TextMeshProUGUI>().Select(t => t.text));
+            Colony.Click(Colony.FindButton("Start Game"));
+            Colony.Until(() => session.IsReady);
+            Colony.Step();
             Assert.False(session.Frontend.IsOpen);
             var kinds = session.Construction.Structures.Select(s => s.Kind).OrderBy(k => k).ToArray();
             Assert.Equal(new[] { BlueprintKind.Storage, BlueprintKind.Garage, BlueprintKind.Dock, BlueprintKind.AirProcessor, BlueprintKind.Boiler, BlueprintKind.ICR }.OrderBy(k => k), kinds);

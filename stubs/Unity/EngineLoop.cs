@@ -231,7 +231,7 @@ namespace UnityEngine
                     foreach (var b in all.OfType<MonoBehaviour>())
                         if (b.awoken) Invoke(b, Find(b.GetType(), "OnDestroy"));
                     foreach (var c in all) { c.destroyed = true; c.Detached(); c.gameObject.destroyed = true; }
-                    if (go.transform.parent != null) go.transform.parent.children.Remove(go.transform);
+                    if (go.transform.parent != null) go.transform.parent.children.RemoveAll(t => ReferenceEquals(t, go.transform));
                     else SceneManagement.SceneManager.RemoveRoot(go);
                     break;
                 case Transform _:

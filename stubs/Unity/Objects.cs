@@ -120,7 +120,7 @@ namespace UnityEngine
             old.destroyed = true;
         }
 
-        internal void RemoveComponent(Component component) => components.Remove(component);
+        internal void RemoveComponent(Component component) => components.RemoveAll(c => ReferenceEquals(c, component));
 
         public T GetComponent<T>()
         {

@@ -272,7 +272,7 @@ namespace UnityEngine.SceneManagement
             go.sceneData = scene != null && scenes.Contains(scene) ? scene : active;
             go.sceneData.Roots.Add(go);
         }
-        internal static void RemoveRoot(GameObject go) { go.sceneData?.Roots.Remove(go); }
+        internal static void RemoveRoot(GameObject go) { go.sceneData?.Roots.RemoveAll(r => ReferenceEquals(r, go)); }
         internal static void MoveToPersistent(GameObject root)
         {
             persistent ??= Create("DontDestroyOnLoad");

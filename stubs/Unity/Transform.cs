@@ -125,7 +125,7 @@ namespace UnityEngine
             Vector3 worldPosition = position, worldScale = lossyScale;
             Quaternion worldRotationValue = rotation;
             var oldScene = root.gameObject.sceneData;
-            if (parentValue != null) parentValue.children.Remove(this);
+            if (parentValue != null) parentValue.children.RemoveAll(t => ReferenceEquals(t, this));
             else SceneManagement.SceneManager.RemoveRoot(gameObject);
             parentValue = newParent;
             if (newParent != null) newParent.children.Add(this);
