@@ -153,6 +153,8 @@ namespace UnityEngine
 
         internal static void ActivationChanged(GameObject root)
         {
+            // Colliders first, so that queries made from OnEnable or OnDisable see the change.
+            foreach (var collider in root.Descend<Collider>(true)) Physics.Changed(collider);
             foreach (var b in root.Descend<MonoBehaviour>(true).ToArray())
             {
                 Refresh(b);
