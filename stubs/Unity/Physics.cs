@@ -20,7 +20,7 @@ namespace UnityEngine
 
         // The collider as the grid last placed it: a box in world space (center, unit axes and
         // half sizes along them), its world bounds and the grid cells it was put in.
-        internal Vector3 boxCenter, axisX = Vector3.right, axisY = Vector3.up, axisZ = Vector3.forward, extents;
+        internal Vector3 boxCenter, axisX, axisY, axisZ, extents;
         internal Vector3 boundsMin, boundsMax;
         internal int cellX0, cellY0, cellZ0, cellX1, cellY1, cellZ1, mark;
         internal bool gridded, large, pending;
@@ -402,7 +402,7 @@ namespace UnityEngine
             float touch = radius * radius;
             if (Touches(c, a, b, radius)) return false;
             float low = 0, high = reach;
-            for (int i = 0; i < 40; i++)
+            for (int i = 0; i < 60; i++)
             {
                 float t1 = low + (high - low) / 3, t2 = high - (high - low) / 3;
                 if (SegmentDistance(p + v * t1, d, e, out _) <= SegmentDistance(p + v * t2, d, e, out _)) high = t2; else low = t1;
