@@ -7,7 +7,7 @@ namespace Callaro.Prototype
 {
     public enum BlueprintKind
     {
-        Frame, Surface, Terrain, Foundation, Residential, Storage, Greenhouse, Garage, Dock,
+        Frame, Surface, Foundation, Terrain, Residential, Storage, Greenhouse, Garage, Dock,
         WaterProcessor, AirProcessor, Boiler, LiftBalloon, ICR
     }
     /// <summary>
