@@ -1,0 +1,76 @@
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using Callaro.Prototype;
+using Xunit;
+
+namespace Callaro.Tests
+{
+    public class CoopTests
+    {
+        const string Refusal = "Game full, incompatible build, or nickname already in use.";
+
+        static Process Peer(string folder, params string[] role)
+        {
+            var start = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true };
+            start.ArgumentList.Add(Path.Combine(System.AppContext.BaseDirectory, "Callaro.dll"));
+            foreach (var s in role.Concat(new[] { "-callaro-check-dir", folder })) start.ArgumentList.Add(s);
+            var process = Process.Start(start);
+            process.BeginOutputReadLine(); process.BeginErrorReadLine();
+            return process;
+        }
+
+        static void Wait(System.Func<bool> condition, int seconds)
+        {
+            for (int i = 0; i < seconds * 10 && !condition(); i++) Thread.Sleep(100);
+            Assert.True(condition());
+        }
+
+        /// <summary>Joins this process's co-op runtime to the local host and waits for its answer.</summary>
+        static string Join(string nickname)
+        {
+            Colony.Open();
+            CoopRuntime.Instance.SetTestNickname(nickname);
+            Assert.True(CoopRuntime.Instance.StartLocal(false, 7789));
+            for (int i = 0; i < 300 && !CoopRuntime.Instance.Status.Contains(Refusal) && !CoopRuntime.Connected; i++) { Colony.Step(); Thread.Sleep(10); }
+            return CoopRuntime.Instance.Status;
+        }
+
+        [Fact]
+        public void FourProcessesPassTheLocalCheckAndAFifthPlayerIsRefused()
+        {
+            string folder = Path.Combine(Colony.Fresh(), "coop");
+            Directory.CreateDirectory(folder);
+            var peers = new[] { Peer(folder, "-callaro-coop-check", "host") }.ToList();
+            try
+            {
+                Wait(() => File.Exists(Path.Combine(folder, "host.network")), 60);
+                File.WriteAllText(Path.Combine(folder, "host.ready"), "ready");
+                foreach (var n in new[] { "1", "2", "3" }) peers.Add(Peer(folder, "-callaro-coop-check", "guest", "-callaro-peer", n));
+                Wait(() => Directory.GetFiles(folder, "*.ready").Length >= 4, 90);
+                Assert.Contains(Refusal, Join("Fifth"));
+                Assert.False(CoopRuntime.Connected);
+                foreach (var p in peers) { Assert.True(p.WaitForExit(150000)); Assert.Equal(0, p.ExitCode); }
+                foreach (var id in new[] { "host", "1", "2", "3" })
+                    Assert.StartsWith("PASS", File.ReadAllText(Path.Combine(folder, id + ".result")));
+            }
+            finally { foreach (var p in peers) if (!p.HasExited) p.Kill(true); }
+        }
+
+        [Fact]
+        public void ASecondPlayerWithTheSameNicknameInOtherCaseIsRefused()
+        {
+            string folder = Path.Combine(Colony.Fresh(), "coop");
+            Directory.CreateDirectory(folder);
+            var host = Peer(folder, "-callaro-coop-check", "host");
+            try
+            {
+                Wait(() => File.Exists(Path.Combine(folder, "host.network")), 60);
+                Assert.Contains(Refusal, Join("CHECK-HOST"));
+                Assert.False(CoopRuntime.Connected);
+            }
+            finally { host.Kill(true); }
+        }
+    }
+}
