@@ -68,6 +68,13 @@ namespace Callaro.Tests
             Step(2);
         }
 
+        /// <summary>Ends the ship's flight at once, as the game's own checks do.</summary>
+        public static void Flight(PrototypeSession session)
+        {
+            typeof(ExpeditionSystem).GetField("travel", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).SetValue(session.Expedition, 1f);
+            session.Expedition.SendMessage("Update");
+        }
+
         public static void Press(KeyCode key) { InputDriver.Tap(key); Step(2); }
 
         /// <summary>Runs the built game as its own process with the given switches.</summary>
