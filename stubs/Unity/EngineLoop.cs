@@ -180,9 +180,12 @@ namespace UnityEngine
         {
             if (c.done) return;
             if (!Live(c.owner) || !c.owner.gameObject.activeInHierarchy) { c.done = true; return; }
+            // Started or resumed this frame already: a yield waits at least until the next frame.
+            if (c.frame == Time.frameCount) return;
             if (c.waiting is Coroutine other && !other.done) return;
             if (c.waiting is AsyncOperation operation && !operation.isDone) return;
             c.waiting = null;
+            c.frame = Time.frameCount;
             while (c.stack.Count > 0)
             {
                 var top = c.stack.Peek();
