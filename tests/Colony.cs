@@ -47,6 +47,38 @@ namespace Callaro.Tests
             return session;
         }
 
+        /// <summary>Opens the colony scene again over the saves on disk and clicks Continue.</summary>
+        public static PrototypeSession Continue()
+        {
+            EngineLoop.Reset();
+            var session = Open(fresh: false);
+            Click(FindButton("Continue"));
+            Until(() => session.IsReady || !session.Frontend.IsLoading);
+            Step();
+            return session;
+        }
+
+        /// <summary>Writes a save file as the game writes it.</summary>
+        public static void Write(ColonySave data, string path = null) =>
+            File.WriteAllText(path ?? GameSave.FilePath, JsonUtility.ToJson(data, true));
+
+        /// <summary>The amount of a resource in the save file on disk.</summary>
+        public static float Stored(Resource resource) =>
+            JsonUtility.FromJson<ColonySave>(File.ReadAllText(GameSave.FilePath)).resources[(int)resource];
+
+        /// <summary>The session that Restart put in place of the old one, once it is ready.</summary>
+        public static PrototypeSession Replacement(PrototypeSession old)
+        {
+            PrototypeSession next = null;
+            Until(() => (next = UnityEngine.Object.FindAnyObjectByType<PrototypeSession>()) != null && next != old && next.IsReady);
+            Step();
+            return next;
+        }
+
+        /// <summary>The active text labels under a component, as shown on screen.</summary>
+        public static string[] Texts(Component root) =>
+            root.GetComponentsInChildren<TMPro.TextMeshProUGUI>().Select(t => t.text).ToArray();
+
         public static void Step(int frames = 1) { for (int i = 0; i < frames; i++) EngineLoop.Step(); }
 
         public static void Until(Func<bool> condition, int frames = 600)
