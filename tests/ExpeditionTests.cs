@@ -9,13 +9,6 @@ namespace Callaro.Tests
 {
     public class ExpeditionTests
     {
-        /// <summary>Ends the current flight at once, as the game's own validation run does.</summary>
-        static void Fly(ExpeditionSystem e)
-        {
-            typeof(ExpeditionSystem).GetField("travel", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(e, 1f);
-            e.SendMessage("Update");
-        }
-
         static Vector3 Landing(ExpeditionSystem e) => e.Destination + new Vector3(0, .7f, -8);
 
         static Button[] Buttons(PrototypeSession session, string panel) =>
@@ -25,7 +18,7 @@ namespace Callaro.Tests
         {
             var session = Colony.Start();
             Assert.True(session.Missions.Launch(kind, index));
-            Fly(session.Expedition);
+            Colony.Flight(session);
             Assert.True(session.Expedition.Remote);
             return session;
         }
@@ -110,23 +103,23 @@ namespace Callaro.Tests
             var campaign = Buttons(session, "Mission choices").Where(b => b.name == "").ToArray();
             Assert.False(campaign[1].interactable);
             Colony.Click(campaign[0]);
-            Fly(e);
+            Colony.Flight(session);
             Assert.Equal(MissionKind.Campaign, e.MissionType);
             foreach (var antenna in e.MissionScene.GetRootGameObjects().SelectMany(r => r.GetComponentsInChildren<AutopilotAntenna>()))
                 Assert.True(e.RecoverNetworkPickup(antenna.Index, antenna.transform.position, false));
             Assert.True(e.ObjectiveMet);
             Assert.True(e.RequestReturn());
-            Fly(e);
+            Colony.Flight(session);
             Assert.Equal(1, e.CompletedCampaignMissions);
             Assert.True(e.AutopilotUnlocked);
 
             Assert.False(session.Missions.Launch(MissionKind.Campaign, 2));
             Assert.True(session.Missions.Launch(MissionKind.Campaign, 1));
-            Fly(e);
+            Colony.Flight(session);
             e.LoseSignal();
             Assert.Equal(ExpeditionPhase.Returning, e.Phase);
             Assert.Equal("Autopilot: signal lost. Returning with cargo.", e.Notice);
-            Fly(e);
+            Colony.Flight(session);
             // Mission 2 needed 15 metal, so it does not count.
             Assert.Equal(1, e.CompletedCampaignMissions);
         }
@@ -188,7 +181,7 @@ namespace Callaro.Tests
 
             // A hold with less than one unit free is full.
             Assert.True(e.RequestReturn());
-            Fly(e);
+            Colony.Flight(session);
             var saved = e.Capture();
             saved.phase = (int)ExpeditionPhase.Exploring; saved.battery = 100;
             saved.cargo[(int)Resource.Food] = e.CargoCapacity - 3.5f;
@@ -206,7 +199,7 @@ namespace Callaro.Tests
             var e = session.Expedition;
             Assert.True(e.UpgradeRobot(false, RobotSlot.Chassis));
             Assert.True(session.Missions.Launch(MissionKind.Procgen, 0));
-            Fly(e);
+            Colony.Flight(session);
             Colony.Step(60);
             Assert.Equal(100 - .25 / 1.2, e.Battery, .01);
             // Sprinting costs five times as much; the robot's own walk needs the floor under it.
@@ -217,7 +210,7 @@ namespace Callaro.Tests
             Assert.Equal(0, e.Battery);
             e.Automaton.Teleport(Landing(e));
             Assert.True(e.RequestReturn());
-            Fly(e);
+            Colony.Flight(session);
             Colony.Step(60);
             Assert.Equal(5, e.Battery, .1);
         }
@@ -233,7 +226,7 @@ namespace Callaro.Tests
             Assert.Equal(3, e.MineFor(deposit, 3, 0, deposit.transform.position));
             economy.Refund(Resource.Water, 200);
             Assert.True(e.RequestReturn());
-            Fly(e);
+            Colony.Flight(session);
             Assert.Equal(0, e.CargoUsed);
             Assert.Equal(metal + 3, economy.Get(Resource.Metal));
             Assert.StartsWith("Cargo unloaded. Dock overflow:", e.Notice);
@@ -242,11 +235,11 @@ namespace Callaro.Tests
             e.ToggleCargoRetention();
             Assert.True(e.KeepCargoAboard);
             Assert.True(session.Missions.Launch(MissionKind.Procgen, 0));
-            Fly(e);
+            Colony.Flight(session);
             deposit = e.Deposits.First(d => d.Resource == Resource.Metal);
             Assert.Equal(3, e.MineFor(deposit, 3, 0, deposit.transform.position));
             Assert.True(e.RequestReturn());
-            Fly(e);
+            Colony.Flight(session);
             Assert.Equal(3, e.DockedCargo(Resource.Metal));
             Assert.Equal(metal + 6, economy.Available(Resource.Metal));
             Assert.Equal(.45, session.Survival.Counts().ExtraMass, 3);
@@ -324,7 +317,7 @@ namespace Callaro.Tests
 
             session.Missions.Close();
             Assert.True(session.Missions.Launch(MissionKind.Procgen, 0));
-            Fly(e);
+            Colony.Flight(session);
             Assert.False(e.SwapBattery());
             Assert.False(e.PrepareBattery());
             Assert.False(e.CraftSparePart());

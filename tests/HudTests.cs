@@ -32,8 +32,7 @@ namespace Callaro.Tests
 
             var expedition = session.Expedition;
             Assert.True(expedition.BeginMission(MissionKind.Procgen, 0, 42));
-            typeof(ExpeditionSystem).GetField("travel", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(expedition, 1f);
-            expedition.SendMessage("Update");
+            Colony.Flight(session);
             Colony.Step(2);
             Assert.True(expedition.Remote);
             var robot = expedition.Automaton.transform.position;
