@@ -70,6 +70,15 @@ namespace Callaro.Tests
             Assert.True(File.Exists(GameSave.FilePath + ".bak"));
             Colony.Press(KeyCode.Escape);
 
+            // While hosting co-op the reset is refused.
+            Assert.True(CoopRuntime.Instance.StartLocal(true, 7790));
+            Colony.Step(2);
+            Colony.Click(Colony.FindButton("Reset progress"));
+            Colony.Click(Colony.FindButton("Delete progress and restart"));
+            Assert.Contains("Leave co-op before resetting progress.", Colony.Texts(session.Frontend));
+            CoopRuntime.Instance.Leave();
+            Colony.Step(2);
+
             Colony.Click(Colony.FindButton("Reset progress"));
             Assert.Contains("Delete saved progress and start again?", Colony.Texts(session.Frontend));
             Colony.Click(Colony.FindButton("Cancel"));
