@@ -109,15 +109,21 @@ namespace Callaro.Tests
 
         public static void Press(KeyCode key) { InputDriver.Tap(key); Step(2); }
 
-        /// <summary>Runs the built game as its own process with the given switches.</summary>
-        public static int Run(int timeoutSeconds, params string[] switches)
+        /// <summary>Starts the built game as its own process with the given switches.</summary>
+        public static Process Launch(params string[] switches)
         {
             var start = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true };
             start.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "Callaro.dll"));
             foreach (var s in switches) start.ArgumentList.Add(s);
-            using var process = Process.Start(start);
-            process.OutputDataReceived += (_, _) => { }; process.ErrorDataReceived += (_, _) => { };
+            var process = Process.Start(start);
             process.BeginOutputReadLine(); process.BeginErrorReadLine();
+            return process;
+        }
+
+        /// <summary>Runs the built game with the given switches and returns its exit code.</summary>
+        public static int Run(int timeoutSeconds, params string[] switches)
+        {
+            using var process = Launch(switches);
             if (!process.WaitForExit(timeoutSeconds * 1000)) { process.Kill(true); return -1; }
             return process.ExitCode;
         }

@@ -11,15 +11,7 @@ namespace Callaro.Tests
     {
         const string Refusal = "Game full, incompatible build, or nickname already in use.";
 
-        static Process Peer(string folder, params string[] role)
-        {
-            var start = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true };
-            start.ArgumentList.Add(Path.Combine(System.AppContext.BaseDirectory, "Callaro.dll"));
-            foreach (var s in role.Concat(new[] { "-callaro-check-dir", folder })) start.ArgumentList.Add(s);
-            var process = Process.Start(start);
-            process.BeginOutputReadLine(); process.BeginErrorReadLine();
-            return process;
-        }
+        static Process Peer(string folder, params string[] role) => Colony.Launch(role.Concat(new[] { "-callaro-check-dir", folder }).ToArray());
 
         static void Wait(System.Func<bool> condition, int seconds)
         {
