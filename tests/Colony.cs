@@ -120,6 +120,13 @@ namespace Callaro.Tests
             return process;
         }
 
+        /// <summary>Runs one of the game's validation runs as a process, which must exit 0, and reads its result.</summary>
+        public static PlayerBuildScenario.Result Validate(string folder, params string[] switches)
+        {
+            Assert.Equal(0, Run(180, new[] { "-callaro-validation", "-callaro-validation-dir", folder }.Concat(switches).ToArray()));
+            return JsonUtility.FromJson<PlayerBuildScenario.Result>(File.ReadAllText(Path.Combine(folder, "result.json")));
+        }
+
         /// <summary>Runs the built game with the given switches and returns its exit code.</summary>
         public static int Run(int timeoutSeconds, params string[] switches)
         {

@@ -11,9 +11,7 @@ namespace Callaro.Tests
         [Fact]
         public void ExpeditionValidationRunPasses()
         {
-            string folder = Path.Combine(Colony.Fresh(), "expedition");
-            Assert.Equal(0, Colony.Run(180, "-callaro-validation", "-callaro-expedition-validation", "-callaro-validation-dir", folder));
-            var result = JsonUtility.FromJson<PlayerBuildScenario.Result>(File.ReadAllText(Path.Combine(folder, "result.json")));
+            var result = Colony.Validate(Path.Combine(Colony.Fresh(), "expedition"), "-callaro-expedition-validation");
             Assert.True(result.success);
             Assert.Contains("Voronoi regions conserve actual colony mass", result.checks);
         }

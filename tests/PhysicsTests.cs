@@ -8,12 +8,6 @@ namespace Callaro.Tests
 {
     public class PhysicsTests
     {
-        static PlayerBuildScenario.Result Validate(string folder, params string[] switches)
-        {
-            Assert.Equal(0, Colony.Run(180, new[] { "-callaro-validation", "-callaro-validation-dir", folder }.Concat(switches).ToArray()));
-            return JsonUtility.FromJson<PlayerBuildScenario.Result>(File.ReadAllText(Path.Combine(folder, "result.json")));
-        }
-
         /// <summary>A new colony's save with its docked ship holding more cargo than storage takes.</summary>
         static string BlockedSave(string folder)
         {
@@ -31,9 +25,9 @@ namespace Callaro.Tests
         public void ValidationRunsPass()
         {
             string folder = Colony.Fresh();
-            Assert.True(Validate(Path.Combine(folder, "build")).success);
-            Assert.Contains("Greenhouse overlay matches soil support and access", Validate(Path.Combine(folder, "planner"), "-callaro-planner-validation").checks);
-            var recovery = Validate(Path.Combine(folder, "recovery"), "-callaro-validation-save", BlockedSave(folder));
+            Assert.True(Colony.Validate(Path.Combine(folder, "build")).success);
+            Assert.Contains("Greenhouse overlay matches soil support and access", Colony.Validate(Path.Combine(folder, "planner"), "-callaro-planner-validation").checks);
+            var recovery = Colony.Validate(Path.Combine(folder, "recovery"), "-callaro-validation-save", BlockedSave(folder));
             Assert.True(recovery.success);
             Assert.Contains("Storage expansion completes", recovery.checks);
         }
