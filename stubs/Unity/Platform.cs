@@ -22,11 +22,10 @@ namespace UnityEngine
 
     public static class Input
     {
-        internal static readonly HashSet<KeyCode> held = new HashSet<KeyCode>(), down = new HashSet<KeyCode>(), up = new HashSet<KeyCode>();
+        internal static readonly HashSet<KeyCode> held = new HashSet<KeyCode>(), down = new HashSet<KeyCode>();
         internal static readonly bool[] mouse = new bool[3], mouseDown = new bool[3], mouseUp = new bool[3];
         public static bool GetKey(KeyCode key) => held.Contains(key);
         public static bool GetKeyDown(KeyCode key) => down.Contains(key);
-        public static bool GetKeyUp(KeyCode key) => up.Contains(key);
         public static bool GetMouseButton(int button) => mouse[button];
         public static bool GetMouseButtonDown(int button) => mouseDown[button];
         public static bool GetMouseButtonUp(int button) => mouseUp[button];
@@ -43,9 +42,9 @@ namespace UnityEngine
 
         internal static void BeginFrame()
         {
-            down.Clear(); up.Clear();
+            down.Clear();
             foreach (var key in InputDriver.Keys) if (held.Add(key)) down.Add(key);
-            foreach (var key in held.ToArray()) if (!InputDriver.Keys.Contains(key)) { held.Remove(key); up.Add(key); }
+            foreach (var key in held.ToArray()) if (!InputDriver.Keys.Contains(key)) held.Remove(key);
             for (int i = 0; i < 3; i++)
             {
                 bool now = InputDriver.Buttons[i];
@@ -58,7 +57,7 @@ namespace UnityEngine
 
         static Input() => EngineLoop.Resetting += () =>
         {
-            held.Clear(); down.Clear(); up.Clear();
+            held.Clear(); down.Clear();
             Array.Clear(mouse); Array.Clear(mouseDown); Array.Clear(mouseUp);
             InputDriver.Clear();
         };
@@ -170,7 +169,6 @@ namespace UnityEngine
         public static float GetFloat(string key, float defaultValue = 0) =>
             Values.TryGetValue(key, out var v) && v.ValueKind == JsonValueKind.Number ? v.GetSingle() : defaultValue;
         public static bool HasKey(string key) => Values.ContainsKey(key);
-        public static void DeleteKey(string key) => Values.Remove(key);
         public static void Save()
         {
             if (values == null) return;

@@ -50,7 +50,6 @@ namespace UnityEngine
         public float GetFloat(string property) => floats.TryGetValue(property, out float v) ? v : 0;
         public int GetInt(string property) => (int)GetFloat(property);
         public void EnableKeyword(string keyword) => keywords.Add(keyword);
-        public bool IsKeywordEnabled(string keyword) => keywords.Contains(keyword);
     }
 
     public class Texture : Object
@@ -156,7 +155,6 @@ namespace UnityEngine
         public Color endColor { get; set; } = Color.white;
         public int positionCount { get => points.Length; set => Array.Resize(ref points, value); }
         public void SetPosition(int index, Vector3 position) => points[index] = position;
-        public Vector3 GetPosition(int index) => points[index];
         public override Bounds bounds
         {
             get
@@ -220,11 +218,6 @@ namespace UnityEngine
         public bool SetData(float[] values, int offsetSamples)
         {
             Array.Copy(values, 0, data, offsetSamples * channels, Math.Min(values.Length, data.Length - offsetSamples * channels));
-            return true;
-        }
-        public bool GetData(float[] values, int offsetSamples)
-        {
-            Array.Copy(data, offsetSamples * channels, values, 0, Math.Min(values.Length, data.Length - offsetSamples * channels));
             return true;
         }
     }

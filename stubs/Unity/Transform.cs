@@ -91,14 +91,11 @@ namespace UnityEngine
             var direction = worldPosition - position;
             if (direction.sqrMagnitude > 1E-10f) rotation = Quaternion.LookRotation(direction, Vector3.up);
         }
-        public void LookAt(Transform target) => LookAt(target.position);
 
         public Transform parent { get => parentValue; set => SetParent(value, true); }
         public Transform root { get { var t = this; while (t.parentValue != null) t = t.parentValue; return t; } }
         public int childCount => children.Count;
         public Transform GetChild(int index) => children[index];
-        public int GetSiblingIndex() => parentValue == null ? 0 : parentValue.children.IndexOf(this);
-        public void SetAsLastSibling() { if (parentValue != null) { parentValue.children.Remove(this); parentValue.children.Add(this); } }
         public bool IsChildOf(Transform other)
         {
             for (var t = this; t != null; t = t.parentValue) if (ReferenceEquals(t, other)) return true;
