@@ -45,6 +45,23 @@ namespace Callaro.Tests
         }
 
         [Fact]
+        public void AColonistWalkingIntoTheRailingStaysOnTheDeckAndSlidesAlongIt()
+        {
+            var session = Colony.Start();
+            var player = session.Player.transform;
+            InputDriver.Press(KeyCode.S);
+            Colony.Step(90);
+            float x = player.position.x;
+            InputDriver.Press(KeyCode.D);
+            Colony.Step(30);
+            InputDriver.Release(KeyCode.S); InputDriver.Release(KeyCode.D);
+            // The spawn cell's south edge is at z = -14, its railing just inside it.
+            Assert.InRange(player.position.z, -14f, -13.5f);
+            Assert.Equal(session.Island.DeckHeight, player.position.y, 2);
+            Assert.True(player.position.x > x + 1);
+        }
+
+        [Fact]
         public void APlayerDroppedAboveTheDeckStandsOnIt()
         {
             var session = Colony.Start();

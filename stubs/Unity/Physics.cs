@@ -65,8 +65,10 @@ namespace UnityEngine
     }
 
     /// <summary>
-    /// Move carries the object by the motion and stands it on the first collider beneath its foot
-    /// (never one of its own hierarchy); walls do not stop it.
+    /// Move carries the capsule, raised by the step offset, along the level part of the motion
+    /// until a solid collider (not of its own hierarchy, not a trigger) is in the way and slides
+    /// along it; then it takes the rise or fall and stands on the first collider beneath its foot,
+    /// so a ledge no higher than the step offset is stepped onto.
     /// </summary>
     public sealed class CharacterController : Collider
     {
@@ -81,9 +83,10 @@ namespace UnityEngine
         public void Move(Vector3 motion)
         {
             if (!enabled || destroyed || !gameObject.activeInHierarchy) return;
-            transform.position += motion;
-            velocity = Time.deltaTime > 0 ? motion / Time.deltaTime : Vector3.zero;
+            Vector3 start = transform.position;
+            transform.position += Physics.Slide(this, new Vector3(motion.x, 0, motion.z)) + Vector3.up * motion.y;
             isGrounded = Physics.StandOn(this, motion);
+            velocity = Time.deltaTime > 0 ? (transform.position - start) / Time.deltaTime : Vector3.zero;
         }
         internal override void LocalBox(out Vector3 center, out Vector3 size)
         {
@@ -401,13 +404,19 @@ namespace UnityEngine
             Vector3 p = ToBox(c, a), d = ToBox(c, b) - p, v = ToBoxDirection(c, direction), e = c.extents;
             float touch = radius * radius;
             if (Touches(c, a, b, radius)) return false;
-            float low = 0, high = reach;
-            for (int i = 0; i < 60; i++)
+            float low = 0, high = reach, least = -1;
+            for (int i = 0; i < 60 && least < 0; i++)
             {
                 float t1 = low + (high - low) / 3, t2 = high - (high - low) / 3;
-                if (SegmentDistance(p + v * t1, d, e, out _) <= SegmentDistance(p + v * t2, d, e, out _)) high = t2; else low = t1;
+                float d1 = SegmentDistance(p + v * t1, d, e, out _), d2 = SegmentDistance(p + v * t2, d, e, out _);
+                if (d1 <= touch) least = t1;
+                else if (d2 <= touch) least = t2;
+                // The distance changes no faster than the capsule moves, and every time left is
+                // within a third of the span of a probe: a miss is told as soon as that is clear.
+                else if (Mathf.Sqrt(Mathf.Min(d1, d2)) - (high - low) / 3 > radius) return false;
+                else if (d1 <= d2) high = t2; else low = t1;
             }
-            float least = (low + high) / 2;
+            if (least < 0) least = (low + high) / 2;
             if (SegmentDistance(p + v * least, d, e, out _) > touch) return false;
             low = 0; high = least;
             for (int i = 0; i < 40; i++)
@@ -428,6 +437,45 @@ namespace UnityEngine
             Vector3 onBox = new Vector3(Mathf.Clamp(nearest.x, -e.x, e.x), Mathf.Clamp(nearest.y, -e.y, e.y), Mathf.Clamp(nearest.z, -e.z, e.z));
             hit = new RaycastHit { collider = c, point = FromBox(c, onBox), normal = nearest[axis] < 0 ? -Axis(c, axis) : Axis(c, axis), distance = high };
             return true;
+        }
+
+        /// <summary>
+        /// The part of a level motion that a character controller's capsule, its foot raised by the
+        /// step offset, makes before it comes within a skin of a solid collider not of its own
+        /// hierarchy; what is left slides along the side it met, up to three times.
+        /// </summary>
+        internal static Vector3 Slide(CharacterController controller, Vector3 motion)
+        {
+            const float Skin = .01f;
+            var body = controller.transform;
+            float radius = Mathf.Max(.01f, controller.radius);
+            Vector3 foot = body.position + controller.center - Vector3.up * (controller.height / 2);
+            Vector3 low = foot + Vector3.up * (Mathf.Max(0, controller.stepOffset) + radius);
+            Vector3 high = low + Vector3.up * Mathf.Max(0, controller.height - 2 * radius - Mathf.Max(0, controller.stepOffset));
+            Vector3 moved = Vector3.zero, grow = Vector3.one * (radius + Skin);
+            if (!Finite(foot) || !Finite(motion)) return moved;
+            for (int i = 0; i < 3; i++)
+            {
+                float length = motion.magnitude;
+                if (length < 1E-6f) break;
+                Vector3 direction = motion / length, a = low + moved, b = high + moved, end = direction * (length + Skin);
+                Gather(Vector3.Min(a, a + end) - grow, Vector3.Max(b, b + end) + grow, ~0, QueryTriggerInteraction.Ignore);
+                RaycastHit first = default;
+                float best = float.PositiveInfinity;
+                foreach (var c in candidates)
+                    if (!c.transform.IsChildOf(body) && CapsuleHit(c, a, b, radius, direction, length + Skin, out var hit) && hit.distance < best) { best = hit.distance; first = hit; }
+                if (best == float.PositiveInfinity) { moved += motion; break; }
+                float travel = Mathf.Clamp(best - Skin, 0, length);
+                moved += direction * travel;
+                // The capsule stands upright, so what it met pushes back level, from the point met
+                // towards its axis: at a corner too.
+                Vector3 normal = a + direction * best - first.point;
+                normal = new Vector3(normal.x, 0, normal.z).normalized;
+                motion = direction * (length - travel);
+                motion -= normal * Mathf.Min(0, Vector3.Dot(motion, normal));
+                if (normal == Vector3.zero) break;
+            }
+            return moved;
         }
 
         /// <summary>
