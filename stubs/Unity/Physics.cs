@@ -448,10 +448,10 @@ namespace UnityEngine
         {
             const float Skin = .01f;
             var body = controller.transform;
-            float radius = Mathf.Max(.01f, controller.radius);
+            float radius = Mathf.Max(.01f, controller.radius), step = Mathf.Max(0, controller.stepOffset);
             Vector3 foot = body.position + controller.center - Vector3.up * (controller.height / 2);
-            Vector3 low = foot + Vector3.up * (Mathf.Max(0, controller.stepOffset) + radius);
-            Vector3 high = low + Vector3.up * Mathf.Max(0, controller.height - 2 * radius - Mathf.Max(0, controller.stepOffset));
+            Vector3 low = foot + Vector3.up * (step + radius);
+            Vector3 high = low + Vector3.up * Mathf.Max(0, controller.height - 2 * radius - step);
             Vector3 moved = Vector3.zero, grow = Vector3.one * (radius + Skin);
             if (!Finite(foot) || !Finite(motion)) return moved;
             for (int i = 0; i < 3; i++)
