@@ -381,8 +381,10 @@ namespace Callaro.Prototype
             // one.
             GameSave.Validate(latest.world);
             // The peer list is replaced wholesale by the host's list, including positions used for
-            // avatars.
+            // avatars. Avatars of peers no longer in it are removed, since a guest hears of no
+            // other peer's disconnect.
             peers.Clear(); foreach (var peer in latest.peers) peers[peer.id] = peer;
+            foreach (var gone in avatars.Keys.Where(id => !peers.ContainsKey(id)).ToList()) { Destroy(avatars[gone]); avatars.Remove(gone); }
             if (Session == null) return;
             // The first world starts the game. A non-replica session is restarted and becomes a
             // replica on a later snapshot, so the whole world is applied only in replica mode.

@@ -251,7 +251,7 @@ public sealed class ExpeditionSystem : MonoBehaviour
         (MissionType == MissionKind.Campaign && MissionIndex == 0
             ? GameText.T("Autopilot antennas {0}/2", AntennasRecovered == 3 ? 2 :
                 AntennasRecovered > 0 ? 1 : 0)
-            : trip.Count == 0
+            : !trip.Values.Any(v => v > 0)
             ? GameText.T("No resources collected yet.")
             : string.Join(" | ", trip.Where(p => p.Value > 0)
             .Select(p => GameText.T("{0}: {1:0}", GameText.T(p.Key.ToString()), p.Value))));
@@ -826,7 +826,7 @@ public sealed class ExpeditionSystem : MonoBehaviour
             deposits[i].Initialize(deposits[i].Resource, saved.deposits[i]);
         if (ClueRecovered)
         {
-            var beacon = site.GetComponentInChildren<MissionBeacon>();
+            var beacon = site.GetComponentInChildren<MissionBeacon>(true);
             if (beacon != null) beacon.gameObject.SetActive(false);
         }
         Remote = Phase == ExpeditionPhase.Exploring;

@@ -87,6 +87,8 @@ namespace Callaro.Prototype
                     if (role == "host")
                     {
                         File.WriteAllText(Path.Combine(directory, "code.tmp"), runtime.JoinCode);
+                        // A code left by an earlier run in the same folder is replaced.
+                        File.Delete(Path.Combine(directory, "code.txt"));
                         // Publishing through a temp file and then a move means a guest polling for
                         // code.txt never reads a half-written join code.
                         File.Move(Path.Combine(directory, "code.tmp"), Path.Combine(directory, "code.txt"));
@@ -135,10 +137,10 @@ namespace Callaro.Prototype
                 Require(CoopRuntime.Instance.PlayerCount == 4, "Four independent processes share the roster");
                 Require(CoopRuntime.Instance.ChatLog.Contains("Check-host") && CoopRuntime.Instance.ChatLog.Contains("Check-1") && CoopRuntime.Instance.ChatLog.Contains("Check-2") && CoopRuntime.Instance.ChatLog.Contains("Check-3"), "All four named chat messages arrived");
                 Require(session.Construction.Orders.Count == 3, "Guest construction requests are authoritative and replicated");
-                // The check starts from 100 metal and takes off 2 per frame. Three frames are
+                // The check starts from 120 metal and takes off 8 per frame. Three frames are
                 // queued, so getting 96 relies on economy behaviour that the roster checks alone
                 // do not cover.
-                Require(Mathf.Abs(session.Economy.Get(Resource.Metal) - (100f - 2f - 2f) ) < .01f, "Each frame charged once on all peers");
+                Require(Mathf.Abs(session.Economy.Get(Resource.Metal) - (120f - 3 * IslandConstruction.Cost(BlueprintKind.Frame))) < .01f, "Each frame charged once on all peers");
                 if (role != "host") Require(session.IsReplica && !session.Saves.SaveNow() && !File.Exists(GameSave.FilePath), "Guest world cannot overwrite solo save");
                 File.WriteAllText(Path.Combine(directory, id + ".passed"), "passed");
             }

@@ -7,7 +7,7 @@ using UnityEngine;
 namespace Callaro.Prototype
 {
     [Serializable] public sealed class SavedCell { public int x, z; public bool surface, foundation, soil; public Vector2Int Cell => new Vector2Int(x, z); }
-    [Serializable] public sealed class SavedStructure { public string id; public int kind; public Vector2Int anchor; public Vector2Int[] cells; }
+    [Serializable] public sealed class SavedStructure { public string id; public int kind; public Vector2Int anchor; public Vector2Int[] cells; public bool concept; public string name; }
     [Serializable] public sealed class SavedOrder { public Vector2Int cell; public int kind, priority, salvage; public bool dismantle; public float progress; public string target; public Vector2Int[] reserved; }
     [Serializable] public sealed class SavedSurvival { public float health, energy, gas; public bool boiler; }
     /// <summary>

@@ -837,7 +837,7 @@ namespace Callaro.Prototype
             }).ToArray();
             data.buildings = structures.Select(r => new SavedStructure
             {
-                id = r.Id, kind = (int)r.Kind, anchor = r.Anchor, cells = r.Cells.ToArray()
+                id = r.Id, kind = (int)r.Kind, anchor = r.Anchor, cells = r.Cells.ToArray(), concept = r.Concept, name = r.Concept ? r.Root.name : null
             }).ToArray();
             data.orders = orders.Select(o => new SavedOrder
             {
@@ -859,9 +859,13 @@ namespace Callaro.Prototype
             foreach (var saved in data.buildings)
             {
                 var kind = (BlueprintKind)saved.kind;
-                var structure = new StructureRecord { Id = saved.id, Kind = kind, Anchor = saved.anchor };
+                var structure = new StructureRecord { Id = saved.id, Kind = kind, Anchor = saved.anchor, Concept = saved.concept };
                 structure.Cells.UnionWith(saved.cells);
-                structure.Root = structure.Modular
+                // A concept gets back its reserved cells and an empty root under its name, placed
+                // on its cells; the save holds none of its parts.
+                if (structure.Concept) conceptCells.UnionWith(structure.Cells);
+                structure.Root = structure.Concept ? ConceptRoot(saved.name, structure.Cells)
+                    : structure.Modular
                     ? ModularBuilding.Create(session.Island.Structures, kind, structure.Cells)
                     : BuildingArchitecture.Create(session.Island.Structures, kind, saved.anchor);
                 structures.Add(structure);
@@ -877,6 +881,14 @@ namespace Callaro.Prototype
             }
             LayoutRevision++;
             access.Invalidate();
+        }
+
+        private GameObject ConceptRoot(string name, HashSet<Vector2Int> cells)
+        {
+            var root = new GameObject(name);
+            root.transform.SetParent(session.Island.Structures, false);
+            root.transform.localPosition = new Vector3(cells.Average(c => (float)c.x), 0, cells.Average(c => (float)c.y)) * 4;
+            return root;
         }
     }
 }

@@ -95,7 +95,7 @@ namespace Callaro.Prototype
                             CoopRuntime.InitialWorld != null;
                 var save = IsReplica
                     ? CoopRuntime.InitialWorld
-                    : LoadSavedGame ? Saves.Read() : null;
+                    : LoadSavedGame && coreChunk >= 3 ? Saves.Read() : null;
                 // Any exception while building is shown on the frontend and the session stops
                 // here, never becoming ready.
                 BuildWorld(save);
@@ -195,8 +195,7 @@ namespace Callaro.Prototype
                 shard.transform.rotation =
                     Quaternion.Euler(15, i * 31, 12);
             }
-            // Assumes a save is only loaded with chunk 3, since Survival and Expedition are used
-            // here without null checks.
+            // A save is only read with chunk 3, so Survival and Expedition are there.
             if (saved != null)
             {
                 Economy.Restore(saved.capacity, saved.resources);

@@ -71,20 +71,22 @@ namespace Callaro.Prototype
             {
                 Vector3 garage = session.Construction.BuildingCenter(BlueprintKind.Garage) + new Vector3(0, 1.2f, -5f);
                 transform.position = Vector3.MoveTowards(transform.position, garage, 4f * Equipment.Speed * Time.deltaTime);
-                // Charging needs both arrival within 0.15 units and powered utilities; at 5 per
-                // second an empty 100-capacity battery takes 20 seconds.
-                if (Vector3.Distance(transform.position, garage) < .15f && session.Survival.Model.UtilitiesPowered) Battery = Mathf.Min(Equipment.BatteryCapacity, Battery + Time.deltaTime * 5f);
+                // Charging needs both arrival within 0.15 units and powered utilities, where the
+                // scene has survival; at 5 per second an empty 100-capacity battery takes 20 seconds.
+                if (Vector3.Distance(transform.position, garage) < .15f && (session.Survival == null || session.Survival.Model.UtilitiesPowered)) Battery = Mathf.Min(Equipment.BatteryCapacity, Battery + Time.deltaTime * 5f);
                 State = GameText.T("Charging at garage.");
+                activeOrder = null;
                 return;
             }
             if (!session.Construction.AutomationEnabled || order == null)
             {
                 State = GameText.T(order == null ? "Waiting for work." : "Manual mode.");
                 if (Time.time >= nextIdle && order == null) Say(UnityEngine.Random.value > .5f ? "My enthusiasm module is still loading." : "Structurally sound. Emotionally questionable.");
+                activeOrder = null;
                 return;
             }
-            // A new order resets the route, so switching jobs mid-flight climbs again from the
-            // current position.
+            // A new order, or one resumed after charging or manual mode, resets the route, so the
+            // robot climbs again from its current position.
             if (activeOrder != order)
             {
                 activeOrder = order; workPad = FindWorkPad(order); travelPhase = 0;

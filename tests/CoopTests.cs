@@ -1,8 +1,10 @@
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Threading;
 using Callaro.Prototype;
+using UnityEngine;
 using Xunit;
 
 namespace Callaro.Tests
@@ -19,6 +21,17 @@ namespace Callaro.Tests
             Assert.True(condition());
         }
 
+        /// <summary>Starts the check's host in a new folder, waits for its network and lets guests in.</summary>
+        static string Host(List<Process> peers)
+        {
+            string folder = Path.Combine(Colony.Fresh(), "coop");
+            Directory.CreateDirectory(folder);
+            peers.Add(Peer(folder, "-callaro-coop-check", "host"));
+            Wait(() => File.Exists(Path.Combine(folder, "host.network")), 60);
+            File.WriteAllText(Path.Combine(folder, "host.ready"), "ready");
+            return folder;
+        }
+
         /// <summary>Joins this process's co-op runtime to the local host and waits for its answer.</summary>
         static string Join(string nickname)
         {
@@ -32,13 +45,10 @@ namespace Callaro.Tests
         [Fact]
         public void FourProcessesPassTheLocalCheckAndAFifthPlayerIsRefused()
         {
-            string folder = Path.Combine(Colony.Fresh(), "coop");
-            Directory.CreateDirectory(folder);
-            var peers = new[] { Peer(folder, "-callaro-coop-check", "host") }.ToList();
+            var peers = new List<Process>();
             try
             {
-                Wait(() => File.Exists(Path.Combine(folder, "host.network")), 60);
-                File.WriteAllText(Path.Combine(folder, "host.ready"), "ready");
+                string folder = Host(peers);
                 foreach (var n in new[] { "1", "2", "3" }) peers.Add(Peer(folder, "-callaro-coop-check", "guest", "-callaro-peer", n));
                 Wait(() => Directory.GetFiles(folder, "*.ready").Length >= 4, 90);
                 Assert.Contains(Refusal, Join("Fifth"));
@@ -51,18 +61,34 @@ namespace Callaro.Tests
         }
 
         [Fact]
-        public void ASecondPlayerWithTheSameNicknameInOtherCaseIsRefused()
+        public void AGuestWhoLeavesIsRemovedFromTheOtherGuestsWorld()
         {
-            string folder = Path.Combine(Colony.Fresh(), "coop");
-            Directory.CreateDirectory(folder);
-            var host = Peer(folder, "-callaro-coop-check", "host");
+            var peers = new List<Process>();
             try
             {
-                Wait(() => File.Exists(Path.Combine(folder, "host.network")), 60);
+                string folder = Host(peers);
+                peers.Add(Peer(folder, "-callaro-coop-check", "guest", "-callaro-peer", "1"));
+                Join("Second");
+                Assert.True(CoopRuntime.Connected);
+                System.Func<Transform> avatar = () => CoopRuntime.Instance.transform.Find("Co-op Check-1");
+                Wait(() => { Colony.Step(); return avatar() != null; }, 60);
+                peers[1].Kill(true);
+                Wait(() => { Colony.Step(); return avatar() == null; }, 10);
+            }
+            finally { foreach (var p in peers) if (!p.HasExited) p.Kill(true); }
+        }
+
+        [Fact]
+        public void ASecondPlayerWithTheSameNicknameInOtherCaseIsRefused()
+        {
+            var peers = new List<Process>();
+            try
+            {
+                Host(peers);
                 Assert.Contains(Refusal, Join("CHECK-HOST"));
                 Assert.False(CoopRuntime.Connected);
             }
-            finally { host.Kill(true); }
+            finally { foreach (var p in peers) p.Kill(true); }
         }
     }
 }

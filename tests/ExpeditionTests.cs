@@ -125,6 +125,21 @@ namespace Callaro.Tests
         }
 
         [Fact]
+        public void ARecoveredFlightRecorderStaysGoneWhenTheSaveIsLoaded()
+        {
+            var session = Colony.Start();
+            var data = session.Saves.Capture();
+            var saved = data.expedition;
+            saved.type = (int)MissionKind.Campaign; saved.mission = 3; saved.completed = 3; saved.seed = 4103;
+            saved.phase = (int)ExpeditionPhase.Exploring; saved.travel = 1; saved.clue = true;
+            saved.automaton = Landing(session.Expedition);
+            Colony.Write(data);
+            var e = Colony.Continue().Expedition;
+            Assert.True(e.Remote && e.ClueRecovered);
+            Assert.Empty(e.MissionScene.GetRootGameObjects().SelectMany(r => r.GetComponentsInChildren<MissionBeacon>()));
+        }
+
+        [Fact]
         public void LostSignalIsReconnectedOnlyInRangeWithCharge()
         {
             var session = Away();

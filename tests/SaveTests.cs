@@ -87,6 +87,23 @@ namespace Callaro.Tests
             Assert.Equal(12, Colony.Stored(Resource.SpareParts), 3);
         }
 
+        [Fact]
+        public void AConceptComesBackAsAConceptOnItsReservedCells()
+        {
+            var session = Colony.Start();
+            var cell = new Vector2Int(0, -3);
+            session.Construction.ReserveConcept(cell, Vector2Int.one);
+            var root = new GameObject("Archive / records (concept)");
+            root.transform.SetParent(session.Island.Structures, false);
+            session.Construction.RegisterConcept(cell, Vector2Int.one, root);
+            Assert.True(session.Saves.SaveNow());
+
+            var construction = Colony.Continue().Construction;
+            Assert.True(construction.At(cell).Concept);
+            Assert.Equal("Archive", construction.At(cell).Name);
+            Assert.Equal(0, construction.Count(BlueprintKind.Residential));
+        }
+
         static void Broken(ColonySave valid, string message, Action<ColonySave> edit)
         {
             var data = JsonUtility.FromJson<ColonySave>(JsonUtility.ToJson(valid));

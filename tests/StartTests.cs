@@ -27,6 +27,22 @@ namespace Callaro.Tests
         }
 
         [Fact]
+        public void ACoreChunkSceneLeavesTheColonySaveAloneAndItsRobotCharges()
+        {
+            Colony.Start();
+            Assert.True(File.Exists(GameSave.FilePath));
+            EngineLoop.Reset();
+            var session = new GameObject("The Callaro - Core Chunk 2").AddComponent<PrototypeSession>();
+            session.SetChunk(2);
+            Colony.Until(() => session.IsReady);
+            Assert.Null(session.Survival);
+            Assert.NotNull(session.Construction.At(Vector2Int.zero));
+            // Without survival there is no power to wait for: T.R.A.S.H. charges at the garage.
+            session.Trash.RestoreBattery(50);
+            Colony.Until(() => session.Trash.Battery >= session.Trash.Equipment.BatteryCapacity, 900);
+        }
+
+        [Fact]
         public void ActivityCheckPasses()
         {
             string folder = Path.Combine(Colony.Fresh(), "activity");
