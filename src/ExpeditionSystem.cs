@@ -738,6 +738,9 @@ public sealed class ExpeditionSystem : MonoBehaviour
         }
         else if (Remote)
         {
+            // A robot that falls off the site, out of the first room's entrance for one, is put
+            // back at its landing point before the fall takes it out of signal range.
+            if (Automaton.transform.position.y < Destination.y - 5) Automaton.Teleport(Destination + new Vector3(0, .7f, -8));
             if (Automaton.MenuOpen)
             {
                 StopMining();

@@ -140,6 +140,18 @@ namespace Callaro.Tests
         }
 
         [Fact]
+        public void ARobotThatWalksOutOfTheEntranceIsPutBackAtItsLandingPoint()
+        {
+            var e = Away().Expedition;
+            InputDriver.Press(KeyCode.S);
+            Colony.Step(150);
+            InputDriver.Release(KeyCode.S);
+            Colony.Step(90);
+            Assert.True(e.SignalAvailable && e.Automaton.ControlsEnabled);
+            Assert.True(Vector3.Distance(Landing(e), e.Automaton.transform.position) < 1);
+        }
+
+        [Fact]
         public void LostSignalIsReconnectedOnlyInRangeWithCharge()
         {
             var session = Away();
