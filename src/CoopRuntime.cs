@@ -269,11 +269,12 @@ namespace Callaro.Prototype
             if (pose == null || !float.IsFinite(pose.position.x) || !float.IsFinite(pose.position.y) || !float.IsFinite(pose.position.z) || pose.remote != Session.Expedition.Remote) return;
             float current = Time.unscaledTime;
             // Rejects a jump larger than 12 units per second of elapsed time plus 3 units of
-            // slack, with elapsed time capped at 2 seconds. After 0.5 s the limit is 12 * 0.5 + 3
-            // = 9 units. After a 10 s gap it is still only 27. The check is skipped on the first
-            // pose and whenever the peer switches between island and remote, so a teleport through
-            // a mode change is accepted.
-            if (lastPose.TryGetValue(sender, out float previous) && peer.remote == pose.remote && Vector3.Distance(peer.position, pose.position) > 12f * Mathf.Clamp(current - previous, 0f, 2f) + 3f) return;
+            // slack, with elapsed time capped at 10 seconds. After 0.5 s the limit is 12 * 0.5 + 3
+            // = 9 units. A guest who falls off and respawns is accepted again within a few
+            // seconds, and after a 10 s gap the limit stays at 123. The check is skipped on the
+            // first pose and whenever the peer switches between island and remote, so a teleport
+            // through a mode change is accepted.
+            if (lastPose.TryGetValue(sender, out float previous) && peer.remote == pose.remote && Vector3.Distance(peer.position, pose.position) > 12f * Mathf.Clamp(current - previous, 0f, 10f) + 3f) return;
             if (pose.remote && Session.Expedition.SignalDistance(pose.position) > Session.Expedition.Equipment.SignalRange + 15f) return;
             if (!pose.remote && Vector3.Distance(pose.position, Session.Island.transform.position) > 100f) return;
             peer.position = pose.position; peer.yaw = pose.yaw; peer.remote = pose.remote; peer.sprint = pose.sprint;
@@ -385,7 +386,9 @@ namespace Callaro.Prototype
             // other peer's disconnect.
             peers.Clear(); foreach (var peer in latest.peers) peers[peer.id] = peer;
             foreach (var gone in avatars.Keys.Where(id => !peers.ContainsKey(id)).ToList()) { Destroy(avatars[gone]); avatars.Remove(gone); }
-            if (Session == null) return;
+            // A session that Restart has switched off is on its way out; its replacement builds
+            // from the latest world, so later snapshots in the same frame restart nothing.
+            if (Session == null || !Session.gameObject.activeSelf) return;
             // The first world starts the game. A non-replica session is restarted and becomes a
             // replica on a later snapshot, so the whole world is applied only in replica mode.
             if (!Session.IsReady) { Session.Frontend.StartGame(); return; }

@@ -78,6 +78,60 @@ namespace Callaro.Tests
             finally { foreach (var p in peers) if (!p.HasExited) p.Kill(true); }
         }
 
+        /// <summary>Moves the local player in short hops, as walking does, so the host takes each pose.</summary>
+        static void Walk(PrototypeSession session, Vector3 target)
+        {
+            while (Vector3.Distance(session.Player.transform.position, target) > .6f)
+            {
+                session.Player.Teleport(Vector3.MoveTowards(session.Player.transform.position, target, .1f));
+                Colony.Step(); Thread.Sleep(5);
+            }
+        }
+
+        [Fact]
+        public void AGuestWhoFallsOffTheIslandCanBuildAgainAfterRespawning()
+        {
+            var peers = new List<Process>();
+            try
+            {
+                Host(peers);
+                Join("Second");
+                var session = Object.FindAnyObjectByType<PrototypeSession>();
+                Wait(() => { Colony.Step(); return session.IsReady; }, 30);
+                Walk(session, new Vector3(-6, 25.6f, -18));
+                Wait(() => { Colony.Step(10); return session.Player.transform.position.y < 0; }, 10);
+                Wait(() => { Colony.Step(10); return session.Player.transform.position.y > 20; }, 10);
+                // The host takes the respawn once enough time has passed for the jump.
+                Colony.Step(); Thread.Sleep(4000);
+                Walk(session, session.Construction.IcrPosition + Vector3.back * 1.5f);
+                Thread.Sleep(500);
+                session.Construction.Queue(new Vector2Int(4, 0), BlueprintKind.Frame);
+                Wait(() => { Colony.Step(); return session.Construction.Orders.Count == 1; }, 10);
+            }
+            finally { foreach (var p in peers) p.Kill(true); }
+        }
+
+        [Fact]
+        public void JoiningFromARunningGameAfterALongFrameLeavesOneReplica()
+        {
+            var peers = new List<Process>();
+            try
+            {
+                Host(peers);
+                var solo = Colony.Start();
+                CoopRuntime.Instance.SetTestNickname("Second");
+                Assert.True(CoopRuntime.Instance.StartLocal(false, 7789));
+                // The approval and several snapshots arrive during one long frame.
+                Thread.Sleep(1500);
+                Colony.Step();
+                Assert.True(CoopRuntime.Connected);
+                Assert.True(Colony.Replacement(solo).IsReplica);
+                Colony.Step(10);
+                Assert.Single(UnityEngine.SceneManagement.SceneManager.GetActiveScene().GetRootGameObjects(), r => r.activeSelf && r.GetComponent<PrototypeSession>() != null);
+            }
+            finally { foreach (var p in peers) p.Kill(true); }
+        }
+
         [Fact]
         public void ASecondPlayerWithTheSameNicknameInOtherCaseIsRefused()
         {
