@@ -481,7 +481,7 @@ public sealed class ExpeditionSystem : MonoBehaviour
         // empties the hold.
         if (Battery < 20) { Notice = GameText.T("Automaton is charging at the dock."); return false; }
         homePosition = session.Player.transform.position;
-        session.Construction.FindBuilding(BlueprintKind.Dock, out var dock);
+        session.Construction.FindBuilding(BlueprintKind.Dock, out _);
         shipDock = DockMooring(); ship.position = shipDock;
         Phase = ExpeditionPhase.Outbound; travel = 0; SignalAvailable = true;
         Notice = GameText.T("Ship outbound. Preparing datalink.");
@@ -966,10 +966,10 @@ public sealed class ExpeditionSystem : MonoBehaviour
                 var node = PrototypeGeometry.Shape(room, "Salvage " + resource,
                     PrimitiveType.Cube, new(deposit == 0 ? -5 : 5, 1.1f, deposit == 0 ? 2.5f : -2.5f),
                     new(.8f, 1, .8f), resource == Resource.Metal ? PrototypeGeometry.Brass : PrototypeGeometry.Teal);
-                var node_script = node.AddComponent<SalvageDeposit>();
+                var salvage = node.AddComponent<SalvageDeposit>();
                 // Campaign deposits hold 5 each. Procedural ones hold 3 to 7.
-                node_script.Initialize(resource, kind == MissionKind.Campaign ? 5 : random.Next(3, 8));
-                deposits.Add(node_script);
+                salvage.Initialize(resource, kind == MissionKind.Campaign ? 5 : random.Next(3, 8));
+                deposits.Add(salvage);
                 PrototypeGeometry.Label(node.transform, GameText.T(resource.ToString()), new(0, 1.1f, 0));
             }
         }

@@ -15,7 +15,7 @@ namespace Callaro.Prototype
         /// The four campaign buttons match the four titles that Title can return. The ten slots map
         /// one-to-one onto RobotSlot values 0 to 9.
         /// </summary>
-        private readonly Button[] campaign = new Button[4];
+        private readonly Button[] campaign = new Button[ExpeditionSystem.CampaignCount];
         private readonly Button[] slots = new Button[10];
         private PrototypeSession session;
         private Canvas canvas;
@@ -57,7 +57,7 @@ namespace Callaro.Prototype
                 campaign[m] = PrototypeUi.Button(missions.transform, "", new Vector2(0, -60 - m * 52), new Vector2(642, 42), () => Launch(MissionKind.Campaign, index), false);
             }
             equipment = PrototypeUi.Panel(panel.transform, "Robot modules", new Vector2(0, 1), new Vector2(0, 1), new Vector2(24, -112), new Vector2(642, 340), Color.clear, false);
-            for (int i = 0; i < 10; i++)
+            for (int i = 0; i < slots.Length; i++)
             {
                 RobotSlot slot = (RobotSlot)i;
                 // Slots are laid out two per row, 328 apart horizontally and 64 down per row. For
@@ -106,7 +106,7 @@ namespace Callaro.Prototype
             // Campaign missions unlock in order. Index n can start only after n missions are
             // completed, so with 2 completed the highest playable index is 2.
             if (kind == MissionKind.Campaign && index > session.Expedition.CompletedCampaignMissions) return false;
-            // A fixed tick count seeds the mission. On refusal, the screen is refreshed so any
+            // The tick count seeds the mission. On refusal, the screen is refreshed so any
             // notice from the expedition appears.
             if (!session.Expedition.BeginMission(kind, index, System.Environment.TickCount)) { Refresh(); return false; }
             Close();
@@ -128,7 +128,7 @@ namespace Callaro.Prototype
                 campaign[i].GetComponentInChildren<TextMeshProUGUI>().text = GameText.T("Campaign {0}: {1} - {2}", i + 1, Title(i), GameText.T(i < exp.CompletedCampaignMissions ? "Completed" : (i == exp.CompletedCampaignMissions ? "Available" : "Locked")));
             }
             RobotEquipment eq = trash ? session.Trash.Equipment : exp.Equipment;
-            for (int i = 0; i < 10; i++)
+            for (int i = 0; i < slots.Length; i++)
             {
                 RobotSlot slot = (RobotSlot)i; int level = eq.Level(slot); int cost = eq.Cost(slot);
                 // A slot can be bought only below tier 2 and only when stored metal and spare
