@@ -41,7 +41,7 @@ namespace Callaro.Prototype
         NetworkManager net;
         UnityTransport transport;
         ISession online;
-        bool joining, handlers, busy;
+        bool joining, handlersRegistered, busy;
         float nextWorld, nextPose, lastMine, mineTime;
         int mineNode = -1;
         CoopWorld latest;
@@ -115,8 +115,8 @@ namespace Callaro.Prototype
 
         void Register()
         {
-            if (handlers) return;
-            handlers = true;
+            if (handlersRegistered) return;
+            handlersRegistered = true;
             net.CustomMessagingManager.RegisterNamedMessageHandler("sw.world", ReceiveWorld);
             net.CustomMessagingManager.RegisterNamedMessageHandler("sw.pose", ReceivePose);
             net.CustomMessagingManager.RegisterNamedMessageHandler("sw.cmd", ReceiveCommand);
@@ -178,7 +178,7 @@ namespace Callaro.Prototype
             }
         }
 
-        async Task Services()
+        async Task InitializeServices()
         {
             var arguments = Environment.GetCommandLineArgs();
             int index = Array.IndexOf(arguments, "-callaro-auth-profile");
@@ -202,11 +202,11 @@ namespace Callaro.Prototype
                 Configure();
                 // Clearing the flag lets Register attach the named-message handlers again once the
                 // new session starts.
-                handlers = false;
+                handlersRegistered = false;
                 // The handshake is rebuilt every time, so a nickname changed since Configure is
                 // the one sent.
                 net.NetworkConfig.ConnectionData = System.Text.Encoding.UTF8.GetBytes("SW2|" + Nickname);
-                await Services();
+                await InitializeServices();
                 if (host)
                 {
                     online = await MultiplayerService.Instance.CreateSessionAsync(new SessionOptions
@@ -227,7 +227,7 @@ namespace Callaro.Prototype
         public bool StartLocal(bool host, ushort port = 7777)
         {
             if (Connected) return false;
-            Configure(); handlers = false; joining = !host;
+            Configure(); handlersRegistered = false; joining = !host;
             net.NetworkConfig.ConnectionData = System.Text.Encoding.UTF8.GetBytes("SW2|" + Nickname);
             transport.SetConnectionData("127.0.0.1", port, "127.0.0.1");
             bool ok = host ? net.StartHost() : net.StartClient();
@@ -243,7 +243,7 @@ namespace Callaro.Prototype
             if (Host && Session != null && Session.IsReady) Session.Saves.SaveNow();
             if (online != null) { try { await online.LeaveAsync(); } catch (Exception exception) { Status = exception.Message; } online = null; }
             if (net != null && net.IsListening) net.Shutdown();
-            joining = false; handlers = false; latest = null; layout = null; peers.Clear();
+            joining = false; handlersRegistered = false; latest = null; layout = null; peers.Clear();
             foreach (var avatar in avatars.Values) Destroy(avatar); avatars.Clear();
             JoinCode = "";
             if (replica && Session != null) Session.Restart(false);
@@ -320,7 +320,7 @@ namespace Callaro.Prototype
                 else if (command.kind == "dismantle") construction.QueueNetworkDismantle(command.cell);
                 else if (command.kind == "cancel" && command.number >= 0 && command.number < construction.Orders.Count) construction.Cancel(construction.Orders[command.number]);
                 else if (command.kind == "upgrade" && Enum.IsDefined(typeof(RobotSlot), command.number)) expedition.UpgradeRobot(command.flag, (RobotSlot)command.number);
-                else if (command.kind == "launch" && command.number >= 0 && command.number < 4) expedition.BeginMission(command.flag ? MissionKind.Campaign : MissionKind.Procgen, command.number, Environment.TickCount);
+                else if (command.kind == "launch" && command.number >= 0 && command.number < ExpeditionSystem.CampaignCount) expedition.BeginMission(command.flag ? MissionKind.Campaign : MissionKind.Procgen, command.number, Environment.TickCount);
                 else if (command.kind == "charcoal") session.Survival.Model.MakeCharcoal();
                 else if (command.kind == "service") session.Survival.Model.ServiceBalloons();
                 else if (command.kind == "automation") construction.AutomationEnabled = !construction.AutomationEnabled;

@@ -60,7 +60,7 @@ namespace Callaro.Prototype
             File.AppendAllText(Path.Combine(directory, id + ".checks"), text + "\n");
         }
 
-        private void Flight()
+        private void AdvanceFlight()
         {
             // This writes the private "travel" field directly and forces an Update, to skip the
             // flight timer. Renaming that field breaks this with a null FieldInfo at runtime.
@@ -80,8 +80,8 @@ namespace Callaro.Prototype
                 {
                     if (role != "host")
                         while (!File.Exists(Path.Combine(directory, "code.txt"))) yield return null;
-                    var joining = role != "host" ? File.ReadAllText(Path.Combine(directory, "code.txt")) : "";
-                    var task = runtime.StartOnline(role == "host", joining);
+                    var code = role != "host" ? File.ReadAllText(Path.Combine(directory, "code.txt")) : "";
+                    var task = runtime.StartOnline(role == "host", code);
                     while (!task.IsCompleted) yield return null;
                     if (!CoopRuntime.Connected) { Finish(false, runtime.Status); yield break; }
                     if (role == "host")
@@ -149,7 +149,7 @@ namespace Callaro.Prototype
             // A peer that fails calls Finish and quits without writing .passed. The others then
             // wait out the deadline and fail here rather than continuing alone.
             if (Directory.GetFiles(directory, "*.passed").Length != 4) { Finish(false, "All peers must pass"); yield break; }
-            if (role == "host") { session.Expedition.BeginMission(MissionKind.Procgen, 0, 42); Flight(); }
+            if (role == "host") { session.Expedition.BeginMission(MissionKind.Procgen, 0, 42); AdvanceFlight(); }
             while (!session.Expedition.Remote && Time.realtimeSinceStartup < deadline) yield return null;
             if (!session.Expedition.Remote) { Finish(false, "Expedition not replicated"); yield break; }
             File.WriteAllText(Path.Combine(directory, id + ".remote"), "remote");
@@ -199,7 +199,7 @@ namespace Callaro.Prototype
             {
                 while (!CoopRuntime.Instance.TeamAtShip() && Time.realtimeSinceStartup < deadline) yield return null;
                 session.Expedition.RequestReturn();
-                Flight();
+                AdvanceFlight();
             }
             while (session.Expedition.Phase != ExpeditionPhase.Docked && Time.realtimeSinceStartup < deadline) yield return null;
             try
@@ -222,7 +222,7 @@ namespace Callaro.Prototype
             // to accept it without throwing.
             var save = session.Saves.Capture(); save.resources = save.resources.Take(6).ToArray(); GameSave.Validate(save);
             Require(true, "Existing six-resource saves remain readable");
-            Require(expedition.BeginMission(MissionKind.Procgen, 0, 42), "Expedition launch"); Flight();
+            Require(expedition.BeginMission(MissionKind.Procgen, 0, 42), "Expedition launch"); AdvanceFlight();
             var node = expedition.Deposits.First();
             expedition.Automaton.Teleport(node.transform.position + Vector3.back * 2f);
             Physics.SyncTransforms();
@@ -241,7 +241,7 @@ namespace Callaro.Prototype
             expedition.Automaton.Teleport(expedition.Destination + Vector3.right * 20f);
             Require(!expedition.RequestReturn() && expedition.Remote, "Manual return blocked away from ship");
             expedition.Automaton.Teleport(expedition.Destination + new Vector3(0, .7f, -8f));
-            Require(expedition.RequestReturn(), "Manual return accepted beside ship"); Flight();
+            Require(expedition.RequestReturn(), "Manual return accepted beside ship"); AdvanceFlight();
             float metal = session.Economy.Get(Resource.Metal), parts = session.Economy.Get(Resource.SpareParts);
             Require(expedition.UpgradeRobot(false, RobotSlot.Sensors) && expedition.Equipment.ScannerRadius == 3, "Scanner upgrade increases visible radius");
             Require(session.Economy.Get(Resource.Metal) == metal - 3 && session.Economy.Get(Resource.SpareParts) == parts - 1, "Upgrade costs three metal and one spare part");

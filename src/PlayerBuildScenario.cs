@@ -65,14 +65,14 @@ namespace Callaro.Prototype
             // A supplied save file moves the run to the recovery scenario (stage 100) and
             // overrides the stage flags above. The file is parsed and validated before it is
             // copied, so a file that fails validation throws before any save is placed.
-            int f = System.Array.IndexOf(args, "-callaro-validation-save");
-            if (f < 0 || f + 1 >= args.Length) return;
-            blockedSave = JsonUtility.FromJson<ColonySave>(File.ReadAllText(args[f + 1]));
+            int saveArgument = System.Array.IndexOf(args, "-callaro-validation-save");
+            if (saveArgument < 0 || saveArgument + 1 >= args.Length) return;
+            blockedSave = JsonUtility.FromJson<ColonySave>(File.ReadAllText(args[saveArgument + 1]));
             GameSave.Validate(blockedSave);
             Directory.CreateDirectory(GameSave.DirectoryOverride);
             // File.Copy fails if a save already exists, which cannot happen here because the
             // directory is new.
-            File.Copy(args[f + 1], GameSave.FilePath);
+            File.Copy(args[saveArgument + 1], GameSave.FilePath);
             stage = 100;
         }
         public void Initialize(PrototypeSession owner) { session = owner; }
@@ -138,8 +138,7 @@ namespace Callaro.Prototype
             if (stage == 0)
             {
                 Check(session.Island.TileCount == 49 && session.Construction.ModuleCount(BlueprintKind.Storage) == 1, "Small starter colony");
-                string reason;
-                Check(session.Construction.ValidateAccess(Vector2Int.zero, BlueprintKind.Frame, out reason), "Starter entrances are connected");
+                Check(session.Construction.ValidateAccess(Vector2Int.zero, BlueprintKind.Frame, out _), "Starter entrances are connected");
                 // Automation is turned off so that only explicit Work calls move construction
                 // forward and the tile counts stay exact.
                 session.Construction.AutomationEnabled = false;
@@ -211,45 +210,45 @@ namespace Callaro.Prototype
             // through the calls made here.
             Time.timeScale = 0;
             var p = session;
-            var b = p.Construction;
-            var e = p.Expedition;
+            var construction = p.Construction;
+            var expedition = p.Expedition;
             if (stage == 300)
             {
-                b.AutomationEnabled = false;
+                construction.AutomationEnabled = false;
                 // With the extra 100 metal, the four-tile soil batch can reserve 12 metal, which
                 // is 3 per tile by the next check.
                 p.Economy.Refund(Resource.Metal, 100f);
                 Check(IslandConstruction.Paintable(BlueprintKind.Terrain), "Soil uses rectangle painting");
                 float metal = p.Economy.Get(Resource.Metal);
-                Check(b.QueueRectangle(Vector2Int.zero, new Vector2Int(1, 1), BlueprintKind.Terrain), "Soil drag selects four tiles");
-                Check(b.Current.Reserved.Count == 4 && p.Economy.Get(Resource.Metal) == metal - 12f, "Soil batch reserves exact metal");
-                b.Work(100f);
-                Check(new[] { Vector2Int.zero, Vector2Int.right, Vector2Int.up, Vector2Int.one }.All(b.HasSoil), "All soil cells complete");
+                Check(construction.QueueRectangle(Vector2Int.zero, new Vector2Int(1, 1), BlueprintKind.Terrain), "Soil drag selects four tiles");
+                Check(construction.Current.Reserved.Count == 4 && p.Economy.Get(Resource.Metal) == metal - 12f, "Soil batch reserves exact metal");
+                construction.Work(100f);
+                Check(new[] { Vector2Int.zero, Vector2Int.right, Vector2Int.up, Vector2Int.one }.All(construction.HasSoil), "All soil cells complete");
                 metal = p.Economy.Get(Resource.Metal);
-                Check(!b.QueueRectangle(Vector2Int.zero, Vector2Int.one, BlueprintKind.Terrain) &&
+                Check(!construction.QueueRectangle(Vector2Int.zero, Vector2Int.one, BlueprintKind.Terrain) &&
                     p.Economy.Get(Resource.Metal) == metal, "Repeated soil paint does not charge");
                 // The rectangle (0,0)-(2,1) covers 6 cells, but 4 already have soil, so only 2 get
                 // reserved.
-                Check(b.QueueRectangle(Vector2Int.zero, new Vector2Int(2, 1), BlueprintKind.Terrain) &&
-                    b.Current.Reserved.Count == 2, "Soil paint skips existing cells");
-                b.Work(100f);
-                Check(!b.HasFoundation(Vector2Int.zero) && b.CanPlan(Vector2Int.zero,
+                Check(construction.QueueRectangle(Vector2Int.zero, new Vector2Int(2, 1), BlueprintKind.Terrain) &&
+                    construction.Current.Reserved.Count == 2, "Soil paint skips existing cells");
+                construction.Work(100f);
+                Check(!construction.HasFoundation(Vector2Int.zero) && construction.CanPlan(Vector2Int.zero,
                     BlueprintKind.Greenhouse, out _), "Greenhouse can be placed on soil without foundation");
-                Check(b.Queue(Vector2Int.zero, BlueprintKind.Greenhouse), "Greenhouse queues on prepared soil");
-                b.Work(100f);
+                Check(construction.Queue(Vector2Int.zero, BlueprintKind.Greenhouse), "Greenhouse queues on prepared soil");
+                construction.Work(100f);
                 p.Boundary.Rebuild();
                 p.Survival.Model.Step(0.1f, p.Survival.Counts());
-                b.SelectAt(Vector2Int.zero);
-                Check(BuildingInspection.Describe(p, b.SelectedStructure).Contains(
+                construction.SelectAt(Vector2Int.zero);
+                Check(BuildingInspection.Describe(p, construction.SelectedStructure).Contains(
                     GameText.T("Food +{0:0.0}/min / oxygen +{1:0.0}/min", 2f, 0.6f)),
                     "Greenhouse inspection reports live production");
-                p.Player.Teleport(b.IcrPosition + new Vector3(0, 0.52f, -1.5f));
+                p.Player.Teleport(construction.IcrPosition + new Vector3(0, 0.52f, -1.5f));
                 Check(p.Planner.Begin(), "ICR planner opens");
-                b.Select(BlueprintKind.Frame);
+                construction.Select(BlueprintKind.Frame);
                 p.BuildOverlay.Rebuild();
                 Check(p.BuildOverlay.IsAllowed(new Vector2Int(4, 0)) &&
                     !p.BuildOverlay.IsAllowed(Vector2Int.zero), "Frame overlay distinguishes valid and occupied anchors");
-                b.Select(BlueprintKind.Greenhouse);
+                construction.Select(BlueprintKind.Greenhouse);
                 p.BuildOverlay.Rebuild();
                 // The Greenhouse overlay is processed in steps, so this loop drains it before
                 // IsAllowed is read. The Frame overlay above is read right after Rebuild.
@@ -257,28 +256,28 @@ namespace Callaro.Prototype
                 Check(p.BuildOverlay.IsAllowed(Vector2Int.right) &&
                     !p.BuildOverlay.IsAllowed(new Vector2Int(3, 1)),
                     "Greenhouse overlay matches soil support and access");
-                Check(b.Queue(new Vector2Int(4, 0), BlueprintKind.Frame), "Queue changes overlay reservation");
-                b.Select(BlueprintKind.Frame);
+                Check(construction.Queue(new Vector2Int(4, 0), BlueprintKind.Frame), "Queue changes overlay reservation");
+                construction.Select(BlueprintKind.Frame);
                 p.BuildOverlay.Rebuild();
                 Check(!p.BuildOverlay.IsAllowed(new Vector2Int(4, 0)), "Reserved anchor turns invalid");
                 // The Frame order is cancelled so that (4,0) is free again for the support tile
                 // and the wall-blocked check further down.
-                b.Cancel(b.Current);
+                construction.Cancel(construction.Current);
                 AddSupport(new Vector2Int(0, 4));
                 AddSupport(new Vector2Int(-1, 4));
-                b.SeedModule(new Vector2Int(0, 3), BlueprintKind.Storage);
-                b.SeedModule(new Vector2Int(0, 4), BlueprintKind.Storage);
+                construction.SeedModule(new Vector2Int(0, 3), BlueprintKind.Storage);
+                construction.SeedModule(new Vector2Int(0, 4), BlueprintKind.Storage);
                 p.Boundary.Rebuild();
-                Check(b.CanPlan(new Vector2Int(-1, 4), BlueprintKind.Storage, out _),
+                Check(construction.CanPlan(new Vector2Int(-1, 4), BlueprintKind.Storage, out _),
                     "Previously rejected protrusion storage extension is valid");
-                Check(b.Queue(new Vector2Int(-1, 4), BlueprintKind.Storage), "Protrusion extension queues");
-                b.Work(100f);
+                Check(construction.Queue(new Vector2Int(-1, 4), BlueprintKind.Storage), "Protrusion extension queues");
+                construction.Work(100f);
                 p.Boundary.Rebuild();
-                var extended = b.At(new Vector2Int(-1, 4));
+                var extended = construction.At(new Vector2Int(-1, 4));
                 var entrance = extended.Root.GetComponentInChildren<BuildingEntrance>();
                 var outside = p.Island.CellAt(entrance.transform.position - entrance.transform.forward * 4f);
                 Check(extended.Cells.Count == 3 && p.Island.HasTile(outside) &&
-                    b.ValidateAccess(Vector2Int.zero, BlueprintKind.Frame, out _),
+                    construction.ValidateAccess(Vector2Int.zero, BlueprintKind.Frame, out _),
                     "Extended warehouse keeps a reachable land-facing entrance");
                 string summary = BuildingInspection.Describe(p, extended);
                 p.Economy.Spend(Resource.Metal, 1f);
@@ -290,7 +289,7 @@ namespace Callaro.Prototype
                     "Warehouse inspection follows shared fill levels");
                 AddSupport(new Vector2Int(4, 0));
                 p.Boundary.Rebuild();
-                Check(!b.CanPlan(new Vector2Int(4, 0), BlueprintKind.Storage, out _),
+                Check(!construction.CanPlan(new Vector2Int(4, 0), BlueprintKind.Storage, out _),
                     "A genuinely wall-blocked warehouse is still rejected");
                 p.Planner.End();
                 // The seeds 0-255 each have to give 16 distinct cells in which every step moves by
@@ -302,16 +301,16 @@ namespace Callaro.Prototype
                         Mathf.Abs(c.x - path[index].x) + Mathf.Abs(c.y - path[index].y)).All(d => d == 1),
                         "Connected non-overlapping room seed " + i);
                 }
-                Check(e.BeginMission(MissionKind.Procgen, 0, 42), "Modular procgen launches");
+                Check(expedition.BeginMission(MissionKind.Procgen, 0, 42), "Modular procgen launches");
                 AdvanceFlight();
-                Check(e.Rooms.Count >= 12 && e.Rooms.Select(r => r.Kind).Distinct().Count() >= 4,
+                Check(expedition.Rooms.Count >= 12 && expedition.Rooms.Select(r => r.Kind).Distinct().Count() >= 4,
                     "Long mission uses varied room modules");
-                Check(e.Deposits.All(d => d.Remaining >= 3 && d.Remaining <= 7) && e.Deposits.Sum(d => d.Remaining) <= 224,
+                Check(expedition.Deposits.All(d => d.Remaining >= 3 && d.Remaining <= 7) && expedition.Deposits.Sum(d => d.Remaining) <= 224,
                     "Mission nodes have lower resource yield");
-                for (int i = 1; i < e.Rooms.Count; i++)
+                for (int i = 1; i < expedition.Rooms.Count; i++)
                 {
-                    Vector3 a = e.Rooms[i - 1].transform.position + Vector3.up * .62f;
-                    Vector3 direction = e.Rooms[i].transform.position + Vector3.up * .62f - a;
+                    Vector3 a = expedition.Rooms[i - 1].transform.position + Vector3.up * .62f;
+                    Vector3 direction = expedition.Rooms[i].transform.position + Vector3.up * .62f - a;
                     // A capsule of radius 0.32 from 0.35 to 1.45 above a point 0.62 over each room
                     // center must pass to the next room center without hitting a non-trigger
                     // collider.
@@ -319,29 +318,29 @@ namespace Callaro.Prototype
                         0.32f, direction.normalized, out _, direction.magnitude,
                         ~0, QueryTriggerInteraction.Ignore), "Human-sized passage between rooms " + (i - 1) + " and " + i);
                 }
-                e.Automaton.Teleport(e.Rooms.Last().transform.position + Vector3.up * .7f);
-                e.LoseSignal();
-                Check(e.Reconnect(), "Deep mission rooms maintain datalink coverage");
-                var deposit = e.Deposits.First();
-                e.Automaton.Teleport(deposit.transform.position + new Vector3(0, -.2f, -2.3f));
-                Check(e.MineFor(deposit, e.Equipment.MiningSecondsPerUnit) > 0, "Lower-yield salvage can be mined");
+                expedition.Automaton.Teleport(expedition.Rooms.Last().transform.position + Vector3.up * .7f);
+                expedition.LoseSignal();
+                Check(expedition.Reconnect(), "Deep mission rooms maintain datalink coverage");
+                var deposit = expedition.Deposits.First();
+                expedition.Automaton.Teleport(deposit.transform.position + new Vector3(0, -.2f, -2.3f));
+                Check(expedition.MineFor(deposit, expedition.Equipment.MiningSecondsPerUnit) > 0, "Lower-yield salvage can be mined");
                 // The layout and the remaining deposit counts are recorded after mining, so stage
                 // 301 compares them with the depleted state as it was saved.
-                roomSignature = string.Join(";", e.Rooms.Select(r => r.Cell + ":" + r.Kind));
-                roomDeposits = e.Deposits.Select(d => d.Remaining).ToArray();
+                roomSignature = string.Join(";", expedition.Rooms.Select(r => r.Cell + ":" + r.Kind));
+                roomDeposits = expedition.Deposits.Select(d => d.Remaining).ToArray();
                 Check(p.Saves.SaveNow(), "Save modular mission and soil buildings");
                 stage = 301;
                 p.Restart(false);
                 return;
             }
-            Check(e.Remote && e.MissionLayout == 1 &&
-                string.Join(";", e.Rooms.Select(r => r.Cell + ":" + r.Kind)) == roomSignature,
+            Check(expedition.Remote && expedition.MissionLayout == 1 &&
+                string.Join(";", expedition.Rooms.Select(r => r.Cell + ":" + r.Kind)) == roomSignature,
                 "Generated room layout survives reload");
-            Check(e.Deposits.Select(d => d.Remaining).SequenceEqual(roomDeposits),
+            Check(expedition.Deposits.Select(d => d.Remaining).SequenceEqual(roomDeposits),
                 "Depleted modular mission nodes survive reload");
-            Check(b.HasSoil(Vector2Int.zero) && !b.HasFoundation(Vector2Int.zero) &&
-                b.At(Vector2Int.zero)?.Kind == BlueprintKind.Greenhouse, "Soil-only greenhouse survives reload");
-            Check(b.At(new Vector2Int(-1, 4)).Cells.Count == 3, "Extended warehouse survives reload");
+            Check(construction.HasSoil(Vector2Int.zero) && !construction.HasFoundation(Vector2Int.zero) &&
+                construction.At(Vector2Int.zero)?.Kind == BlueprintKind.Greenhouse, "Soil-only greenhouse survives reload");
+            Check(construction.At(new Vector2Int(-1, 4)).Cells.Count == 3, "Extended warehouse survives reload");
             Finish(true, "");
         }
         void RunExpeditionUpgrade()
@@ -454,7 +453,7 @@ namespace Callaro.Prototype
                 expedition.ToggleCargoRetention();
                 Check(expedition.BeginMission(MissionKind.Procgen, 0, 42), "Procgen run launches");
                 AdvanceFlight();
-                float z;
+                float haul;
                 // Metal deposits are sorted first, so the haul includes metal for the construction
                 // payment later. Mining stops at 100 cargo units.
                 foreach (var deposit in expedition.Deposits.OrderByDescending(d => d.Resource == Resource.Metal))
@@ -465,19 +464,19 @@ namespace Callaro.Prototype
                             "Mine upgraded cargo");
                 }
                 Check(expedition.CargoUsed > 60f, "Mission haul exceeds old 60-unit limit");
-                z = expedition.CargoUsed;
+                haul = expedition.CargoUsed;
                 expedition.LoseSignal();
                 Check(!expedition.Remote && expedition.Phase == ExpeditionPhase.Returning &&
-                    expedition.CargoUsed == z, "Unlocked autopilot preserves cargo on signal loss");
+                    expedition.CargoUsed == haul, "Unlocked autopilot preserves cargo on signal loss");
                 AdvanceFlight();
-                Check(expedition.CargoUsed == z, "Optional cargo retention keeps freight aboard at the dock");
+                Check(expedition.CargoUsed == haul, "Optional cargo retention keeps freight aboard at the dock");
                 p.Economy.Spend(Resource.Metal, p.Economy.Get(Resource.Metal));
                 p.Construction.AutomationEnabled = false;
                 Check(p.Construction.Queue(new Vector2Int(4, 0), BlueprintKind.Frame),
                     "Real island construction paid directly from ship cargo");
                 // The island economy is emptied first, so the Frame's 8 metal has to come out of
                 // the ship cargo.
-                Check(expedition.CargoUsed == z - 8f && p.Economy.Get(Resource.Metal) == 0f,
+                Check(expedition.CargoUsed == haul - 8f && p.Economy.Get(Resource.Metal) == 0f,
                     "Ship pays exact construction cost");
                 retainedCargo = expedition.CargoUsed;
                 Check(p.Saves.SaveNow(), "Save retained cargo and unfinished construction");
@@ -548,13 +547,13 @@ namespace Callaro.Prototype
         }
         void CollectAntenna(AutopilotAntenna antenna)
         {
-            var e = session.Expedition;
-            e.Automaton.Teleport(antenna.transform.position + new Vector3(0f, -.2f, -2.3f));
-            e.Automaton.View.transform.LookAt(antenna.transform.position);
+            var expedition = session.Expedition;
+            expedition.Automaton.Teleport(antenna.transform.position + new Vector3(0f, -.2f, -2.3f));
+            expedition.Automaton.View.transform.LookAt(antenna.transform.position);
             // Transforms are synced after the teleport so that the physics queries behind
             // RecoverAntenna see the new position in the same frame.
             Physics.SyncTransforms();
-            Check(e.RecoverAntenna(), "Antenna pickup " + antenna.Index);
+            Check(expedition.RecoverAntenna(), "Antenna pickup " + antenna.Index);
         }
         void Finish(bool success, string error)
         {
