@@ -41,8 +41,8 @@ namespace Callaro.Prototype
         /// 14 and z = 5.5*4 = 22.
         /// </summary>
         public static Vector3 Center(Vector2Int anchor, Vector2Int size) =>
-            new Vector3((anchor.x + (size.x - 1) * .5f) * 4f, 0f,
-                        (anchor.y + (size.y - 1) * .5f) * 4f);
+            new Vector3((anchor.x + (size.x - 1) * .5f) * IslandWorld.CellSize, 0f,
+                        (anchor.y + (size.y - 1) * .5f) * IslandWorld.CellSize);
 
         public static GameObject Create(Transform parent, BlueprintKind kind, Vector2Int anchor)
         {
@@ -52,8 +52,8 @@ namespace Callaro.Prototype
             root.transform.localPosition = Center(anchor, size);
             // Taking 0.4 off leaves a 0.2 gap on each side between neighbouring buildings. Two
             // cells give a width of 7.6.
-            float width = size.x * 4f - .4f;
-            float depth = size.y * 4f - .4f;
+            float width = size.x * IslandWorld.CellSize - .4f;
+            float depth = size.y * IslandWorld.CellSize - .4f;
             // The balloon returns before Shell, so it gets no BuildingEntrance, walls, light or
             // label.
             if (kind == BlueprintKind.LiftBalloon)

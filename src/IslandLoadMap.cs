@@ -47,10 +47,10 @@ namespace Callaro.Prototype
             root = new GameObject("Lift load map");
             root.transform.SetParent(session.Island.transform, false);
             foreach (KeyValuePair<Vector2Int, int> pair in region)
-                PrototypeGeometry.Shape(root.transform, "Load region", PrimitiveType.Cube, new Vector3(pair.Key.x * 4f, 13.15f, pair.Key.y * 4f),
+                PrototypeGeometry.Shape(root.transform, "Load region", PrimitiveType.Cube, new Vector3(pair.Key.x * IslandWorld.CellSize, 13.15f, pair.Key.y * IslandWorld.CellSize),
                     new Vector3(3.8f, .03f, 3.8f), tints[pair.Value % tints.Length], false);
             for (int i = 0; i < supports.Count; i++)
-                PrototypeGeometry.Label(root.transform, GameText.T("Lift rig {0}: {1:0} kg", i + 1, loads[i]), new Vector3(supports[i].x * 4f, 13.6f, supports[i].y * 4f));
+                PrototypeGeometry.Label(root.transform, GameText.T("Lift rig {0}: {1:0} kg", i + 1, loads[i]), new Vector3(supports[i].x * IslandWorld.CellSize, 13.6f, supports[i].y * IslandWorld.CellSize));
         }
 
         /// <summary>Ties go to the earlier support cell.</summary>

@@ -24,7 +24,7 @@ namespace Callaro.Prototype
             // Eighteen lines each way at x or z = i*4-2 for i from -8 to 9, so lines fall on cell
             // edges (-34 to 34) between 4 m tiles centred on multiples of 4, just above the deck
             // at height 13.
-            for(int i=-8;i<=9;i++){float v=i*4-2; Line(new Vector3(v,13,-34),new Vector3(v,13,34)); Line(new Vector3(-34,13,v),new Vector3(34,13,v));}
+            for(int i=-8;i<=9;i++){float v=i*IslandWorld.CellSize-2; Line(new Vector3(v,13,-34),new Vector3(v,13,34)); Line(new Vector3(-34,13,v),new Vector3(34,13,v));}
             // The first 36 grid children are these fixed lines; RefreshEntrances relies on that
             // count to keep them.
             RefreshEntrances(); grid.SetActive(false);

@@ -43,7 +43,7 @@ namespace Callaro.Prototype
                 var cell=session.Island.Cells.Where(c=>!assigned.Contains(c)).OrderBy(c=>(c-targets[i]).sqrMagnitude).ThenBy(c=>c.x).ThenBy(c=>c.y).ToArray();
                 // With no free cell left the rig falls back to (0,0).
                 var support=cell.Length==0 ? default : cell[0]; assigned.Add(support); supportCells[i]=support;
-                rigs[i].localPosition=new Vector3(support.x*4,0,support.y*4);
+                rigs[i].localPosition=new Vector3(support.x*IslandWorld.CellSize,0,support.y*IslandWorld.CellSize);
             }
         }
         void LateUpdate()
