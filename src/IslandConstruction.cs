@@ -131,7 +131,7 @@ namespace Callaro.Prototype
             foreach (var h in SelectedCells())
             {
                 var obj = PrototypeGeometry.Shape(session.Island.Structures, "Selected grid cell",
-                    PrimitiveType.Cube, new Vector3(h.x * 4f, 13.45f, h.y * 4f), new Vector3(3.6f, 0.03f, 3.6f),
+                    PrimitiveType.Cube, new Vector3(h.x * IslandWorld.CellSize, 13.45f, h.y * IslandWorld.CellSize), new Vector3(3.6f, 0.03f, 3.6f),
                     new Color(0.3f, 0.65f, 0.95f, 0.38f), false);
                 obj.SetActive(session.Planner.Active); selection.Add(obj);
             }
@@ -270,7 +270,7 @@ namespace Callaro.Prototype
             ghost.transform.SetParent(session.Island.Structures, false);
             foreach (var cell in cells)
                 PrototypeGeometry.Shape(ghost.transform, "Reserved tile", PrimitiveType.Cube,
-                    new Vector3(cell.x * 4f, 13.05f, cell.y * 4f), new Vector3(3.6f, 0.03f, 3.6f),
+                    new Vector3(cell.x * IslandWorld.CellSize, 13.05f, cell.y * IslandWorld.CellSize), new Vector3(3.6f, 0.03f, 3.6f),
                     order.Dismantle ? new Color(0.8f, 0.25f, 0.15f, 0.5f) : new Color(0.8f, 0.65f, 0.3f, 0.4f), false);
             order.Ghost = ghost;
             ghost.SetActive(session.Planner != null && session.Planner.Active);
@@ -362,7 +362,7 @@ namespace Callaro.Prototype
                 return;
             }
             LayoutRevision++;
-            var cell = order.Cell; var pos = new Vector3(cell.x * 4f, 0f, cell.y * 4f);
+            var cell = order.Cell; var pos = new Vector3(cell.x * IslandWorld.CellSize, 0f, cell.y * IslandWorld.CellSize);
             switch (order.Kind)
             {
                 case BlueprintKind.Frame: session.Island.AddTile(cell, false); break;
@@ -537,14 +537,14 @@ namespace Callaro.Prototype
                 return Fail("Removing this frame would split the island.", out reason);
             // Every queued or new modular storage dismantle will lower capacity by 37.5. For
             // example, two queued modules plus this one leave 112.5 less room for salvage.
-            var storageRefund = orders.Count(o => o.Dismantle && o.Target != null && o.Target.Modular && o.Kind == BlueprintKind.Storage) * 37.5f +
+            var capacityLoss = orders.Count(o => o.Dismantle && o.Target != null && o.Target.Modular && o.Kind == BlueprintKind.Storage) * 37.5f +
                 (order.Target != null && order.Target.Modular && order.Kind == BlueprintKind.Storage ? 37.5f : 0f);
             // Salvage adds up across all queued orders, since they all land in storage. Bare frame
             // gives 4, a concept gives 0, a modular module gives 5, and any other building gives
             // half its cost (a 2x2 gives 20).
             var salvage = orders.Sum(o => o.Salvage) + (order.Target == null ? 4 :
                 order.Target.Concept ? 0 : order.Target.Modular ? 5 : Cost(order.Kind) / 2);
-            if (session.Economy.Capacity - storageRefund - session.Economy.Used < salvage)
+            if (session.Economy.Capacity - capacityLoss - session.Economy.Used < salvage)
                 return Fail("Make storage room for reclaimed metal first.", out reason);
             // The last check runs the access test against a projected layout that includes this
             // order.
@@ -586,9 +586,9 @@ namespace Callaro.Prototype
             {
                 session.Island.RemoveTile(order.Cell);
                 surfaces.Remove(order.Cell); foundations.Remove(order.Cell); terrains.Remove(order.Cell);
-                if (layers.TryGetValue(order.Cell, out var obj))
+                if (layers.TryGetValue(order.Cell, out var layer))
                 {
-                    foreach (var o in obj) Retire(o);
+                    foreach (var o in layer) Retire(o);
                     layers.Remove(order.Cell);
                 }
             }
@@ -630,8 +630,8 @@ namespace Callaro.Prototype
                 .Select(r => new ModuleGroup { Kind = r.Kind, Cells = new HashSet<Vector2Int>(r.Cells) }).ToList();
             // If any order touches a modular kind, all modular roots are hidden and rebuilt from
             // the projected groups. Orders that target a concept do not count.
-            var storageChanged = virtualOrders.Any(o => StructureRecord.IsModular(o.Kind) && o.Target?.Concept != true);
-            if (storageChanged) foreach (var structure in structures.Where(r => r.Modular)) projection.Hide(structure.Root);
+            var modularChanged = virtualOrders.Any(o => StructureRecord.IsModular(o.Kind) && o.Target?.Concept != true);
+            if (modularChanged) foreach (var structure in structures.Where(r => r.Modular)) projection.Hide(structure.Root);
             foreach (var order in virtualOrders)
             {
                 if (order.Dismantle)
@@ -652,7 +652,7 @@ namespace Callaro.Prototype
                     groups.Add(merged);
                 }
             }
-            if (storageChanged)
+            if (modularChanged)
                 foreach (var group in groups.Where(g => g.Cells.Count > 0))
                     projection.Created.Add(ModularBuilding.Create(session.Island.Structures, group.Kind, group.Cells));
             return projection;
@@ -710,7 +710,7 @@ namespace Callaro.Prototype
                     var footprint = BuildingArchitecture.Footprint(SelectedKind);
                     preview.SetActive(true);
                     preview.transform.position = session.Island.transform.TransformPoint(BuildingArchitecture.Center(cell, footprint)) + Vector3.up * 13.1f;
-                    preview.transform.localScale = new Vector3(footprint.x * 4f - 0.4f, 0.08f, footprint.y * 4f - 0.4f);
+                    preview.transform.localScale = new Vector3(footprint.x * IslandWorld.CellSize - 0.4f, 0.08f, footprint.y * IslandWorld.CellSize - 0.4f);
                     var valid = CanPlan(cell, SelectedKind, out var reason);
                     // The material is shared, so the tint applies to every object that uses it.
                     preview.GetComponent<Renderer>().sharedMaterial.color = valid ? PrototypeGeometry.Teal : new Color(0.8f, 0.2f, 0.15f);
@@ -819,8 +819,8 @@ namespace Callaro.Prototype
             preview.SetActive(true);
             // The preview centres on the rectangle. With x=-1 and width 3 it sits at world x
             // (−1+1)*4 = 0.
-            preview.transform.position = session.Island.transform.TransformPoint(new Vector3((x + (width - 1) * .5f) * 4f, 13.1f, (z + (depth - 1) * .5f) * 4f));
-            preview.transform.localScale = new Vector3(width * 4f - 0.3f, 0.08f, depth * 4f - 0.3f);
+            preview.transform.position = session.Island.transform.TransformPoint(new Vector3((x + (width - 1) * .5f) * IslandWorld.CellSize, 13.1f, (z + (depth - 1) * .5f) * IslandWorld.CellSize));
+            preview.transform.localScale = new Vector3(width * IslandWorld.CellSize - 0.3f, 0.08f, depth * IslandWorld.CellSize - 0.3f);
             var valid = CanQueueRectangle(start, cell, SelectedKind, out var cells, out var reason);
             preview.GetComponent<Renderer>().sharedMaterial.color = valid ? PrototypeGeometry.Teal : new Color(0.8f, 0.2f, 0.15f);
             Notice = valid ? GameText.T("{0} tiles / {1} metal / available {2:0}", cells.Count, cells.Count * Cost(SelectedKind), session.Economy.Available(Resource.Metal)) : reason;
@@ -887,7 +887,7 @@ namespace Callaro.Prototype
         {
             var root = new GameObject(name);
             root.transform.SetParent(session.Island.Structures, false);
-            root.transform.localPosition = new Vector3(cells.Average(c => (float)c.x), 0, cells.Average(c => (float)c.y)) * 4;
+            root.transform.localPosition = new Vector3(cells.Average(c => (float)c.x), 0, cells.Average(c => (float)c.y)) * IslandWorld.CellSize;
             return root;
         }
     }

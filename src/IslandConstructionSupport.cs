@@ -33,7 +33,7 @@ namespace Callaro.Prototype
             doors.Clear();float west=34,south=34,east=-34,north=-34;
             // Bounds come from tiles 4 units wide around cell*4; north gets 8 instead of 4, so one
             // extra tile of depth is scanned on that side.
-            foreach(Vector2Int cell in session.Island.Cells){west=Mathf.Min(west,cell.x*4-4);east=Mathf.Max(east,cell.x*4+4);south=Mathf.Min(south,cell.y*4-4);north=Mathf.Max(north,cell.y*4+8);}
+            foreach(Vector2Int cell in session.Island.Cells){west=Mathf.Min(west,cell.x*IslandWorld.CellSize-4);east=Mathf.Max(east,cell.x*IslandWorld.CellSize+4);south=Mathf.Min(south,cell.y*IslandWorld.CellSize-4);north=Mathf.Max(north,cell.y*IslandWorld.CellSize+8);}
             foreach(BuildingEntrance entrance in session.Island.GetComponentsInChildren<BuildingEntrance>())
             {AddDoor(doors,entrance.transform,entrance.Depth,false);if(entrance.RearOpening)AddDoor(doors,entrance.transform,entrance.Depth,true);}
             for(int n=0;n<clear.Length;n++)
@@ -57,48 +57,48 @@ namespace Callaro.Prototype
             // Repeated calls for the same cell, kind and layout revision reuse the last answer
             // without any physics work.
             if(cachedRevision==revision && cachedCell==cell && cachedKind==kind){reason=cachedReason;return cachedResult;}
-            bool selfSupporting=StructureRecord.IsModular(kind);
+            bool modular=StructureRecord.IsModular(kind);
             // Modular kinds change the physical layout, so they always get a fresh snapshot with
             // the planned order projected in.
-            if(selfSupporting)Snapshot(revision,new WorkOrder(cell,kind,1));
+            if(modular)Snapshot(revision,new WorkOrder(cell,kind,1));
             else if(snapshotRevision!=revision)Snapshot(revision);
             // Copied so the snapshot in clear stays reusable for the next call at the same
             // revision.
             bool[] allowed=(bool[])clear.Clone();
-            var manualDoors=new List<Vector3>(doors);
-            foreach(WorkOrder order in session.Construction.Orders)if(!order.Dismantle)Apply(allowed,manualDoors,order.Cell,order.Kind);
-            Apply(allowed,manualDoors,cell,kind);
+            var goals=new List<Vector3>(doors);
+            foreach(WorkOrder order in session.Construction.Orders)if(!order.Dismantle)Apply(allowed,goals,order.Cell,order.Kind);
+            Apply(allowed,goals,cell,kind);
             // Walking starts just in front of the ICR building; if that point is off the grid or
             // blocked, Flood reaches nothing and every door fails.
             int start=Index(session.Construction.BuildingRoot(BlueprintKind.ICR).TransformPoint(new Vector3(0,.52f,-2.8f)));
             bool[] reached=Flood(allowed,Width,start);
             reason="";
             // A door off the grid counts as blocked; the first unreachable door ends the check.
-            foreach(Vector3 goal in manualDoors){int index=Index(goal);if(index<0||!reached[index]){reason=GameText.T("This plan blocks an entrance. Leave a walkable route.");break;}}
+            foreach(Vector3 goal in goals){int index=Index(goal);if(index<0||!reached[index]){reason=GameText.T("This plan blocks an entrance. Leave a walkable route.");break;}}
             cachedCell=cell;cachedKind=kind;cachedRevision=revision;cachedReason=reason;cachedResult=reason.Length==0;
             // The snapshot taken above includes the projected modular order, so it must not be
             // reused by later calls.
-            if(selfSupporting)snapshotRevision=-1;return cachedResult;
+            if(modular)snapshotRevision=-1;return cachedResult;
         }
         public void Invalidate(){snapshotRevision=cachedRevision=-1;}
 
         public bool ValidateProjection(WorkOrder extra,out string reason)
         {
             Snapshot(session.Construction.LayoutRevision,extra);
-            bool[] allowed=(bool[])clear.Clone();var manualDoors=new List<Vector3>(doors);
-            foreach(WorkOrder order in session.Construction.Orders)if(!order.Dismantle)Apply(allowed,manualDoors,order.Cell,order.Kind);
+            bool[] allowed=(bool[])clear.Clone();var goals=new List<Vector3>(doors);
+            foreach(WorkOrder order in session.Construction.Orders)if(!order.Dismantle)Apply(allowed,goals,order.Cell,order.Kind);
             int start=Index(session.Construction.BuildingRoot(BlueprintKind.ICR).TransformPoint(new Vector3(0,.52f,-2.8f)));
             bool[] reached=Flood(allowed,Width,start);reason="";
-            foreach(Vector3 goal in manualDoors){int index=Index(goal);if(index<0||!reached[index]){reason=GameText.T("This plan blocks an entrance. Leave a walkable route.");break;}}
+            foreach(Vector3 goal in goals){int index=Index(goal);if(index<0||!reached[index]){reason=GameText.T("This plan blocks an entrance. Leave a walkable route.");break;}}
             // The snapshot and cached answer include the projected order, so both are discarded.
             Invalidate();return reason.Length==0;
         }
         private void Apply(bool[] allowed,List<Vector3> goals,Vector2Int cell,BlueprintKind kind)
         {
-            // Kinds up to 3, lift balloons and modular kinds add no walls and no doors here.
-            if((int)kind<=3||kind==BlueprintKind.LiftBalloon||StructureRecord.IsModular(kind))return;
-            Vector2Int size=BuildingArchitecture.Footprint(kind);float footprintWidth=size.x*4-.4f,depth=size.y*4-.4f;
-            bool dock=kind==BlueprintKind.Dock;float gap=dock?4.2f:2.4f;
+            // Ground layers, lift balloons and modular kinds add no walls and no doors here.
+            if(kind<=BlueprintKind.Terrain||kind==BlueprintKind.LiftBalloon||StructureRecord.IsModular(kind))return;
+            Vector2Int size=BuildingArchitecture.Footprint(kind);float footprintWidth=size.x*IslandWorld.CellSize-.4f,depth=size.y*IslandWorld.CellSize-.4f;
+            bool dock=kind==BlueprintKind.Dock;float gap=dock?4.2f:BuildingArchitecture.DoorWidth;
             Vector3 bottomCenter=BuildingArchitecture.Center(cell,size);
             Quaternion yaw=Quaternion.Euler(0,kind==BlueprintKind.Storage?90:0,0),inverseYaw=Quaternion.Inverse(yaw);
             // Scan rectangle is the footprint plus clearance, clamped to the grid; a dock extends
@@ -154,7 +154,7 @@ namespace Callaro.Prototype
                 if(session.Island.HasTile(cell+side)||DockExit(cell,side))continue;
                 // Offset 1.96 puts the rail just inside the tile edge at 2; edges on x-sides are
                 // turned 90 degrees.
-                Transform edge=new GameObject("Boundary edge").transform;edge.SetParent(rails.transform,false);edge.localPosition=new Vector3(cell.x*4+side.x*1.96f,0,cell.y*4+side.y*1.96f);edge.localRotation=Quaternion.Euler(0f,side.x!=0?90:0,0);
+                Transform edge=new GameObject("Boundary edge").transform;edge.SetParent(rails.transform,false);edge.localPosition=new Vector3(cell.x*IslandWorld.CellSize+side.x*1.96f,0,cell.y*IslandWorld.CellSize+side.y*1.96f);edge.localRotation=Quaternion.Euler(0f,side.x!=0?90:0,0);
                 foreach(float x in new[]{-1.8f,1.8f})PrototypeGeometry.Shape(edge,"Railing post",PrimitiveType.Cube,new Vector3(x,.8f,0),new Vector3(.1f,1.25f,.1f),PrototypeGeometry.Metal,true);
                 foreach(float y in new[]{.65f,1.35f})PrototypeGeometry.Shape(edge,"Railing bar",PrimitiveType.Cube,new Vector3(0,y,0),new Vector3(3.7f,.1f,.1f),PrototypeGeometry.Brass,true);
                 EdgeCount++;
@@ -185,7 +185,7 @@ namespace Callaro.Prototype
         {
             session=owner;root=new GameObject("Construction availability overlay");root.transform.SetParent(session.Island.transform,false);mesh=new Mesh{name="Construction anchor validity"};root.AddComponent<MeshFilter>().sharedMesh=mesh;root.AddComponent<MeshRenderer>().sharedMaterial=Resources.Load<Material>("CallaroGrid");
             var vertices=new List<Vector3>();var triangles=new List<int>();
-            for(int cellY=-8;cellY<=8;cellY++)for(int cellX=-8;cellX<=8;cellX++){int offset=vertices.Count;vertices.Add(new Vector3(cellX*4-1.94f,12.94f,cellY*4-1.94f));vertices.Add(new Vector3(cellX*4-1.94f,12.94f,cellY*4+1.94f));vertices.Add(new Vector3(cellX*4+1.94f,12.94f,cellY*4+1.94f));vertices.Add(new Vector3(cellX*4+1.94f,12.94f,cellY*4-1.94f));triangles.AddRange(new[]{offset,offset+1,offset+2,offset,offset+2,offset+3});}
+            for(int cellY=-8;cellY<=8;cellY++)for(int cellX=-8;cellX<=8;cellX++){int offset=vertices.Count;vertices.Add(new Vector3(cellX*IslandWorld.CellSize-1.94f,12.94f,cellY*IslandWorld.CellSize-1.94f));vertices.Add(new Vector3(cellX*IslandWorld.CellSize-1.94f,12.94f,cellY*IslandWorld.CellSize+1.94f));vertices.Add(new Vector3(cellX*IslandWorld.CellSize+1.94f,12.94f,cellY*IslandWorld.CellSize+1.94f));vertices.Add(new Vector3(cellX*IslandWorld.CellSize+1.94f,12.94f,cellY*IslandWorld.CellSize-1.94f));triangles.AddRange(new[]{offset,offset+1,offset+2,offset,offset+2,offset+3});}
             mesh.SetVertices(vertices);mesh.SetTriangles(triangles,0);root.SetActive(false);
         }
         public void Rebuild()
@@ -195,9 +195,9 @@ namespace Callaro.Prototype
             kind=session.Construction.SelectedKind;revision=session.Construction.LayoutRevision;accessRevision=session.Construction.AccessRevision;budget=(int)(session.Economy.Available(Resource.Metal)/Mathf.Max(1,IslandConstruction.Cost(kind)));pending.Clear();states.Clear();
             for(int y=-8;y<=8;y++)for(int x=-8;x<=8;x++)
             {Vector2Int cell=new Vector2Int(x,y);string message;bool possible=session.Construction.CanPlanSite(cell,kind,false,out message);
-                // States: 1 allowed, 0 pending, -1 refused. Kinds above 3 pass only a cheap check
+                // States: 1 allowed, 0 pending, -1 refused. Kinds above Terrain pass only a cheap check
                 // here and are queued for the full check.
-                if(possible&&(int)kind>3){states[cell]=0;pending.Enqueue(cell);}
+                if(possible&&kind>BlueprintKind.Terrain){states[cell]=0;pending.Enqueue(cell);}
                 else states[cell]=possible?1:-1;Tint(cell);}
             mesh.colors=colors;
         }
@@ -210,7 +210,7 @@ namespace Callaro.Prototype
         public bool ProcessOne()
         {if(pending.Count==0)return false;Vector2Int cell=pending.Dequeue();string message;states[cell]=session.Construction.CanPlan(cell,kind,out message)?1:-1;Tint(cell);mesh.colors=colors;return true;}
         private void Update()
-        {bool active=session.Planner.Active&&session.Construction.BuildTool;root.SetActive(active);if(!active)return;int possible=(int)(session.Economy.Available(Resource.Metal)/Mathf.Max(1,IslandConstruction.Cost(session.Construction.SelectedKind)));if(revision!=session.Construction.LayoutRevision||accessRevision!=session.Construction.AccessRevision||kind!=session.Construction.SelectedKind||budget!=possible)Rebuild();ProcessOne();}
+        {bool active=session.Planner.Active&&session.Construction.BuildTool;root.SetActive(active);if(!active)return;int affordable=(int)(session.Economy.Available(Resource.Metal)/Mathf.Max(1,IslandConstruction.Cost(session.Construction.SelectedKind)));if(revision!=session.Construction.LayoutRevision||accessRevision!=session.Construction.AccessRevision||kind!=session.Construction.SelectedKind||budget!=affordable)Rebuild();ProcessOne();}
         private void OnDestroy(){if(mesh!=null)Destroy(mesh);}
     }
     public sealed class WorkOrder
@@ -219,10 +219,10 @@ namespace Callaro.Prototype
         public float Progress{get;internal set;}
         public bool Dismantle{get;internal set;}public StructureRecord Target{get;internal set;}public int Salvage{get;internal set;}
         /// <summary>
-        /// Kind 0 takes 4, others 3, multiplied by reserved cells (at least 1) unless dismantling;
-        /// e.g. kind 2 with 3 cells takes 9.
+        /// A frame takes 4, other kinds 3, multiplied by reserved cells (at least 1) unless dismantling;
+        /// e.g. a foundation with 3 cells takes 9.
         /// </summary>
-        public float Duration{get{return((int)Kind==0?4:3)*(Dismantle?1:Mathf.Max(1,Reserved.Count));}}
+        public float Duration{get{return(Kind==BlueprintKind.Frame?4:3)*(Dismantle?1:Mathf.Max(1,Reserved.Count));}}
         public GameObject Ghost{get;internal set;}
         public readonly List<Vector2Int> Reserved=new List<Vector2Int>();
         public WorkOrder(Vector2Int cell,BlueprintKind kind,int priority){Cell=cell;Kind=kind;Priority=priority;}

@@ -36,7 +36,7 @@ namespace Callaro.Prototype
             root.transform.SetParent(parent, false);
             // For example, cells (0,0) and (1,0) average to (0.5, 0), which becomes a local centre
             // of (2, 0, 0).
-            var centre = new Vector3(cells.Average(c => (float)c.x), 0, cells.Average(c => (float)c.y)) * 4;
+            var centre = new Vector3(cells.Average(c => (float)c.x), 0, cells.Average(c => (float)c.y)) * IslandWorld.CellSize;
             root.transform.localPosition = centre;
             bool storage = kind == BlueprintKind.Storage;
             var entrance = ChooseEntrance(parent, kind, cells);
@@ -44,7 +44,7 @@ namespace Callaro.Prototype
             {
                 var module = new GameObject("Module " + cell).transform;
                 module.SetParent(root.transform, false);
-                module.localPosition = new Vector3(cell.x * 4, 0, cell.y * 4) - centre;
+                module.localPosition = new Vector3(cell.x * IslandWorld.CellSize, 0, cell.y * IslandWorld.CellSize) - centre;
                 Part(module, "Module floor", new(0, .36f, 0), new(4, .2f, 4), PrototypeGeometry.Deck);
                 Part(module, "Module roof", new(0, 3.76f, 0), new(4, .2f, 4), storage ? PrototypeGeometry.Metal : new Color(.35f, .68f, .64f, .23f));
                 foreach (var direction in new[] { Vector2Int.down, Vector2Int.left, Vector2Int.up, Vector2Int.right })
@@ -66,8 +66,8 @@ namespace Callaro.Prototype
                     {
                         foreach (float side in new[] { -1f, 1f })
                             Part(edge, "Door wall", new(side * 1.6f, 2.06f, -2), new(.8f, 3.2f, .18f), wallColour);
-                        Part(edge, "Door lintel", new(0, 3.36f, -2), new(2.4f, .6f, .18f), wallColour);
-                        Part(edge, "Door step", new(0, .28f, -2.3f), new(2.4f, .18f, .8f), PrototypeGeometry.Deck);
+                        Part(edge, "Door lintel", new(0, 3.36f, -2), new(BuildingArchitecture.DoorWidth, .6f, .18f), wallColour);
+                        Part(edge, "Door step", new(0, .28f, -2.3f), new(BuildingArchitecture.DoorWidth, .18f, .8f), PrototypeGeometry.Deck);
                         var gate = edge.gameObject.AddComponent<BuildingEntrance>();
                         gate.Depth = 4; gate.Width = 4; edge.name = kind.ToString();
                     }
@@ -157,8 +157,8 @@ namespace Callaro.Prototype
                     var cell = island.CellAt(gate.transform.position);
                     // The door faces local -z, so its outward step is the negated forward vector
                     // rounded to grid axes.
-                    var steps = -gate.transform.forward;
-                    var step = new Vector2Int(Mathf.RoundToInt(steps.x), Mathf.RoundToInt(steps.z));
+                    var outward = -gate.transform.forward;
+                    var step = new Vector2Int(Mathf.RoundToInt(outward.x), Mathf.RoundToInt(outward.z));
                     foreach (var choice in choices)
                         if (choice.Cell == cell && choice.Direction == step) return choice;
                 }
