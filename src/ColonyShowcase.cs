@@ -5,15 +5,15 @@ namespace Callaro.Prototype
  {
   public static void Populate(PrototypeSession session)
   {
-   var c=session.Construction;
-   c.SeedBuilding(new Vector2Int(1,-3),BlueprintKind.Greenhouse);
-   c.SeedBuilding(new Vector2Int(-3,2),BlueprintKind.Garage);
-   c.SeedBuilding(new Vector2Int(2,3),BlueprintKind.Dock);
-   c.SeedBuilding(new Vector2Int(-1,2),BlueprintKind.Residential);
-   c.SeedBuilding(new Vector2Int(2,0),BlueprintKind.Storage);
-   c.SeedBuilding(new Vector2Int(-4,2),BlueprintKind.Boiler);
-   c.SeedBuilding(new Vector2Int(4,-3),BlueprintKind.WaterProcessor);
-   c.SeedBuilding(new Vector2Int(4,0),BlueprintKind.AirProcessor);
+   var construction=session.Construction;
+   construction.SeedBuilding(new Vector2Int(1,-3),BlueprintKind.Greenhouse);
+   construction.SeedBuilding(new Vector2Int(-3,2),BlueprintKind.Garage);
+   construction.SeedBuilding(new Vector2Int(2,3),BlueprintKind.Dock);
+   construction.SeedBuilding(new Vector2Int(-1,2),BlueprintKind.Residential);
+   construction.SeedBuilding(new Vector2Int(2,0),BlueprintKind.Storage);
+   construction.SeedBuilding(new Vector2Int(-4,2),BlueprintKind.Boiler);
+   construction.SeedBuilding(new Vector2Int(4,-3),BlueprintKind.WaterProcessor);
+   construction.SeedBuilding(new Vector2Int(4,0),BlueprintKind.AirProcessor);
    var school=ConceptRoom(session,"School / Archive (concept)",new Vector2Int(-1,-3));
    foreach(float x in new[]{-2f,2f}) foreach(float z in new[]{-0.8f,1.3f})
     {
@@ -32,7 +32,7 @@ namespace Callaro.Prototype
    Part(clinic,"Biological research console",new Vector3(-2.5f,1.2f,2.6f),new Vector3(1.1f,1.4f,1),PrototypeGeometry.Teal);
    // This reserves the 1x1 cell at the origin before the grove objects exist, and RegisterConcept
    // then ties that same cell to the grove.
-   c.ReserveConcept(Vector2Int.zero,Vector2Int.one);
+   construction.ReserveConcept(Vector2Int.zero,Vector2Int.one);
    var grove=new GameObject("Memory Grove (concept)").transform;grove.SetParent(session.Island.Structures,false);
    BuildingArchitecture.Part(grove,"Cultivated soil",PrimitiveType.Cylinder,new Vector3(0,.24f,0),new Vector3(3,.06f,3),new Color(.24f,.21f,.14f),true);
    BuildingArchitecture.Part(grove,"Young tree trunk",PrimitiveType.Cylinder,new Vector3(0,1.4f,0),new Vector3(.35f,1.1f,.35f),new Color(.28f,.2f,.13f),true);
@@ -41,7 +41,7 @@ namespace Callaro.Prototype
    // The crystal is tilted on all three axes after it is created, so it reads as a loose shard
    // rather than a grid-aligned block.
    BuildingArchitecture.Part(grove,"Memory crystal concept",PrimitiveType.Cube,new Vector3(1.1f,1.45f,.8f),new Vector3(.3f,.5f,.3f),new Color(.49f,.45f,.8f),false).transform.localRotation=Quaternion.Euler(15,35,10);
-   c.RegisterConcept(Vector2Int.zero,Vector2Int.one,grove.gameObject);
+   construction.RegisterConcept(Vector2Int.zero,Vector2Int.one,grove.gameObject);
    Human(session.Island.Structures,"Colonist - concept",new Vector3(-3.8f,.4f,-3.8f),new Color(.35f,.54f,.6f));
    Human(session.Island.Structures,"Gardener - concept",new Vector3(-2.5f,.4f,.5f),new Color(.4f,.54f,.34f));
    // These supports and cores hang below the island at x = -8, 0 and 8. They are parented to the
@@ -59,13 +59,13 @@ namespace Callaro.Prototype
   static Transform ConceptRoom(PrototypeSession session,string name,Vector2Int anchor)
   {
    var size=new Vector2Int(2,2);session.Construction.ReserveConcept(anchor,size);
-   var r=new GameObject(name).transform;r.SetParent(session.Island.Structures,false);
-   r.localPosition=BuildingArchitecture.Center(anchor,size);
-   BuildingArchitecture.Shell(r,7.6f,7.6f,false,false);
-   session.Construction.RegisterConcept(anchor,size,r.gameObject);
+   var room=new GameObject(name).transform;room.SetParent(session.Island.Structures,false);
+   room.localPosition=BuildingArchitecture.Center(anchor,size);
+   BuildingArchitecture.Shell(room,7.6f,7.6f,false,false);
+   session.Construction.RegisterConcept(anchor,size,room.gameObject);
    // The label sits at 3.65 high and -3.95 deep, just outside half the 7.6 shell (3.8).
-   PrototypeGeometry.Label(r,name,new Vector3(0,3.65f,-3.95f));
-   return r;
+   PrototypeGeometry.Label(room,name,new Vector3(0,3.65f,-3.95f));
+   return room;
   }
   /// <summary>
   /// Positions are local to the parent. Body, head and legs are stacked to about 1.8 units of

@@ -41,7 +41,7 @@ namespace Callaro.Prototype
         public void Initialize(PrototypeSession owner) { session = owner; nextSave = Time.unscaledTime + 60; }
         public ColonySave Read()
         {
-            Exception last = null;
+            Exception firstError = null;
             // The main file is tried first, then the backup. The first file that reads and
             // validates wins.
             foreach (string path in new[] { FilePath, FilePath + ".bak" })
@@ -54,8 +54,8 @@ namespace Callaro.Prototype
                         return loaded;
                     }
                     catch (NotSupportedException) { throw; }
-                    catch (Exception e) { last = last ?? e; }
-            if (last != null) throw new InvalidDataException("Saved progress could not be read. It has been preserved. " + last.Message, last);
+                    catch (Exception e) { firstError = firstError ?? e; }
+            if (firstError != null) throw new InvalidDataException("Saved progress could not be read. It has been preserved. " + firstError.Message, firstError);
             // Null means neither file exists, which the caller treats as a new game.
             return null;
         }
@@ -76,15 +76,15 @@ namespace Callaro.Prototype
             var occupied = new System.Collections.Generic.HashSet<Vector2Int>(); var ids = new System.Collections.Generic.HashSet<string>(); int consoles = 0;
             foreach (SavedStructure s in data.buildings)
             {
-                // Buildings need kind values above 3, a unique non-empty id, and at least one
+                // Buildings need kind values above Terrain, a unique non-empty id, and at least one
                 // cell.
-                if (!Enum.IsDefined(typeof(BlueprintKind), s.kind) || s.kind <= 3 || string.IsNullOrEmpty(s.id) || !ids.Add(s.id) || s.cells == null || s.cells.Length == 0) throw new InvalidDataException("Invalid building.");
-                if (s.kind == 13) consoles++;
+                if (!Enum.IsDefined(typeof(BlueprintKind), s.kind) || s.kind <= (int)BlueprintKind.Terrain || string.IsNullOrEmpty(s.id) || !ids.Add(s.id) || s.cells == null || s.cells.Length == 0) throw new InvalidDataException("Invalid building.");
+                if (s.kind == (int)BlueprintKind.ICR) consoles++;
                 // Each building cell must lie on a frame, and no two buildings may share a cell.
                 foreach (Vector2Int cell in s.cells) if (!frameCells.Contains(cell) || !occupied.Add(cell)) throw new InvalidDataException("Overlapping building grid.");
                 if (!IslandConstruction.Connected(new System.Collections.Generic.HashSet<Vector2Int>(s.cells))) throw new InvalidDataException("Disconnected building.");
             }
-            // Exactly one building of kind 13 must exist.
+            // Exactly one ICR building must exist.
             if (consoles != 1 || data.survival == null || data.expedition == null) throw new InvalidDataException("Missing colony systems.");
             foreach (SavedOrder o in data.orders)
                 if (!Enum.IsDefined(typeof(BlueprintKind), o.kind) || !Finite(o.progress) || o.progress < 0 || o.reserved == null || (o.dismantle && !string.IsNullOrEmpty(o.target) && !ids.Contains(o.target))) throw new InvalidDataException("Invalid work order.");
@@ -126,8 +126,8 @@ namespace Callaro.Prototype
             if (session != null && (session.IsReplica || CoopRuntime.Connected)) return;
             // Deletes the main file, the backup and any leftover temp file, so neither Read nor
             // Exists can find old progress.
-            foreach (string candidate in new[] { "", ".bak", ".tmp" })
-                if (File.Exists(FilePath + candidate)) File.Delete(FilePath + candidate);
+            foreach (string suffix in new[] { "", ".bak", ".tmp" })
+                if (File.Exists(FilePath + suffix)) File.Delete(FilePath + suffix);
             LastError = "";
         }
         /// <summary>

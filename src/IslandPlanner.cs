@@ -65,9 +65,9 @@ namespace Callaro.Prototype
                 // entrance also opens at the rear (+1).
                 foreach(float side in entrance.RearOpening ? new[]{-1f,1f}:new[]{-1f})
                 {
-                    var frame=session.Island.transform.InverseTransformPoint(entrance.transform.TransformPoint(new Vector3(0,0,side*entrance.Depth/2)));
+                    var opening=session.Island.transform.InverseTransformPoint(entrance.transform.TransformPoint(new Vector3(0,0,side*entrance.Depth/2)));
                     var forward=session.Island.transform.InverseTransformDirection(entrance.transform.forward)*side; var right=session.Island.transform.InverseTransformDirection(entrance.transform.right);
-                    frame.y=13.2f; Line(frame-right*.65f,frame+right*.65f); Line(frame-forward*.9f,frame+forward*.9f); Line(frame+forward*.9f,frame+forward*.4f+right*.35f); Line(frame+forward*.9f,frame+forward*.4f-right*.35f);
+                    opening.y=13.2f; Line(opening-right*.65f,opening+right*.65f); Line(opening-forward*.9f,opening+forward*.9f); Line(opening+forward*.9f,opening+forward*.4f+right*.35f); Line(opening+forward*.9f,opening+forward*.4f-right*.35f);
                 }
             }
         }

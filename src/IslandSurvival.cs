@@ -40,9 +40,9 @@ namespace Callaro.Prototype
             {
                 // Each rig takes the nearest free cell to its target, ties broken by x then y so
                 // the choice is the same every run.
-                var cell=session.Island.Cells.Where(c=>!assigned.Contains(c)).OrderBy(c=>(c-targets[i]).sqrMagnitude).ThenBy(c=>c.x).ThenBy(c=>c.y).ToArray();
+                var candidates=session.Island.Cells.Where(c=>!assigned.Contains(c)).OrderBy(c=>(c-targets[i]).sqrMagnitude).ThenBy(c=>c.x).ThenBy(c=>c.y).ToArray();
                 // With no free cell left the rig falls back to (0,0).
-                var support=cell.Length==0 ? default : cell[0]; assigned.Add(support); supportCells[i]=support;
+                var support=candidates.Length==0 ? default : candidates[0]; assigned.Add(support); supportCells[i]=support;
                 rigs[i].localPosition=new Vector3(support.x*IslandWorld.CellSize,0,support.y*IslandWorld.CellSize);
             }
         }
@@ -56,15 +56,15 @@ namespace Callaro.Prototype
         }
         public UtilityCounts Counts()
         {
-            var b=session.Construction;
+            var construction=session.Construction;
             // Six greenhouse modules count as one greenhouse.
-            float stack=b.ModuleCount(BlueprintKind.Greenhouse)/6f;
-            return new UtilityCounts{Greenhouses=stack,WaterProcessors=b.Count(BlueprintKind.WaterProcessor),AirProcessors=b.Count(BlueprintKind.AirProcessor),
-                Boilers=b.Count(BlueprintKind.Boiler),Balloons=b.Count(BlueprintKind.LiftBalloon),Buildings=b.BuildingCount,Tiles=session.Island.TileCount,
+            float greenhouses=construction.ModuleCount(BlueprintKind.Greenhouse)/6f;
+            return new UtilityCounts{Greenhouses=greenhouses,WaterProcessors=construction.Count(BlueprintKind.WaterProcessor),AirProcessors=construction.Count(BlueprintKind.AirProcessor),
+                Boilers=construction.Count(BlueprintKind.Boiler),Balloons=construction.Count(BlueprintKind.LiftBalloon),Buildings=construction.BuildingCount,Tiles=session.Island.TileCount,
                 ExtraMass=session.Expedition==null?0:
                     // Docked cargo, the expedition's equipment while docked, the salvage equipment and extra modular cells add mass.
                     session.Expedition.DockedCargoMass+(session.Expedition.Phase==ExpeditionPhase.Docked?session.Expedition.Equipment.Mass:0)+session.Trash.Equipment.Mass
-                    +65*b.Structures.Where(r=>r.Modular).Sum(r=>r.Cells.Count-1)};
+                    +65*construction.Structures.Where(r=>r.Modular).Sum(r=>r.Cells.Count-1)};
         }
         void Update()
         {

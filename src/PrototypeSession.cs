@@ -137,8 +137,8 @@ namespace Callaro.Prototype
             root.transform.SetParent(transform, false);
             root.transform.position = new Vector3(0, 25, 0);
             Island = root.AddComponent<IslandWorld>();
-            // -1 asks for an empty layout because a save supplies the tiles; otherwise the unified
-            // scene gets layout 3 and core chunks layout 1.
+            // -1 asks for no tiles because a save supplies them; otherwise the unified scene gets
+            // radius 3 (7x7 tiles) and core chunks radius 1 (3x3).
             Island.Initialize(saved != null ? -1 : unifiedScene ? 3 : 1);
             if (saved != null)
                 Island.transform.position = new Vector3(0, saved.islandY, 0);
