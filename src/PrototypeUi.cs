@@ -67,16 +67,16 @@ namespace Callaro.Prototype
             text.text = localized && key.Length > 0 ? GameText.T(key) : key;
             if (localized && key.Length > 0)
             {
-                var localized_event =
+                var localizeEvent =
                     root.AddComponent<LocalizeStringEvent>();
                 // Subscribing to the Callaro table makes the label follow locale changes;
                 // RefreshString fills it at once.
-                localized_event.StringReference =
+                localizeEvent.StringReference =
                     new UnityEngine.Localization.LocalizedString(
                         "Callaro", key);
-                localized_event.OnUpdateString.AddListener(value =>
+                localizeEvent.OnUpdateString.AddListener(value =>
                     text.text = value);
-                localized_event.RefreshString();
+                localizeEvent.RefreshString();
             }
             return text;
         }
